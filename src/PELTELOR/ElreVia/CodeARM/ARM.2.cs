@@ -67,7 +67,7 @@ namespace PELTELOR.ElreVia.CodeARM
 
 			// FP registers are saved only when REAL or LREAL runs on the FPU, because otherwise
 			// none are live.
-			if (bFPU(TypeClass.REAL) || bFPU(TypeClass.LREAL)) {
+			if (bFPU(TypeClass.Real) || bFPU(TypeClass.LReal)) {
 				ArrayList registerlist2 = RegMan.GetRegisterList(RegisterType.FPU);
 				foreach (IRegister registerFPU in registerlist2) {
 					if (registerFPU.Usage > 0 && !IsCalleeSavedRegister(registerFPU)) {
@@ -200,7 +200,7 @@ namespace PELTELOR.ElreVia.CodeARM
 					// Furthermore the RegAddressParam has to be copied to another register
 					// for the same reason.
 					if (R_PRM0.Usage > 0) {
-						regPRM0ExternalBackup = AllocateRegister(TypeClass.DWORD);
+						regPRM0ExternalBackup = AllocateRegister(TypeClass.DWord);
 						// The partner is detached before the move, so only the single R_PRM0 word
 						// is copied; it is reattached after the call.
 						if (R_PRM0.PartnerReg != null && bVersionGreaterEqualV35540) {
@@ -241,7 +241,7 @@ namespace PELTELOR.ElreVia.CodeARM
 				}
 
 				// save FPU registers?
-				if (bFPU(TypeClass.REAL) || bFPU(TypeClass.LREAL)) {
+				if (bFPU(TypeClass.Real) || bFPU(TypeClass.LReal)) {
 					ArrayList registerlist2 = RegMan.GetRegisterList(RegisterType.FPU);
 					foreach (IRegister registerFPU in registerlist2) {
 						if (registerFPU.Usage > 0 && !IsCalleeSavedRegister(registerFPU)) {
@@ -302,15 +302,15 @@ namespace PELTELOR.ElreVia.CodeARM
 				if (bGenerateExceptionInfo) {
 					if (bVersionGreaterEqualV351400) {
 						CodePush(R_FP);
-						CodeLoadConstant((long)CodegeneratorConstants.STACKMARKER32, TypeClass.DWORD, R_GP);
+						CodeLoadConstant((long)CodegeneratorConstants.STACKMARKER32, TypeClass.DWord, R_GP);
 						CodePush(R_GP);
-						CodeLoadConstant(0, TypeClass.DWORD, R_GP);
+						CodeLoadConstant(0, TypeClass.DWord, R_GP);
 					}
 					else {
 						CodePush(R_FP);
-						CodeLoadConstant((long)CodegeneratorConstants.STACKMARKER32, TypeClass.DWORD, R_FP);
+						CodeLoadConstant((long)CodegeneratorConstants.STACKMARKER32, TypeClass.DWord, R_FP);
 						CodePush(R_FP);
-						CodeLoadConstant(0, TypeClass.DWORD, R_FP);
+						CodeLoadConstant(0, TypeClass.DWord, R_FP);
 					}
 				}
 			}
@@ -337,7 +337,7 @@ namespace PELTELOR.ElreVia.CodeARM
 					// The return address is saved before the jump, so here it is pushed and
 					// adjusted by 8 to still point past the jump.
 					AppendInstruction(MakeEmptyInstruction(SA_COP_AL) | R_LRSave.Num << 12 | R_LRSave.Num << 16 | 8 | (0x28 << 20));
-					PushGPRRegisters(new IRegister[] {R_LRSave});
+					CodePushRegister(new IRegister[] {R_LRSave});
 				}
 				else {
 					AppendInstruction(instruction, 8);
@@ -366,7 +366,7 @@ namespace PELTELOR.ElreVia.CodeARM
 					if (bVersionGreaterEqualV351400) {
 						if (bVersionGreaterEqualV351600) {
 							// Writes the current FP into the top slot before it is popped.
-							CodeStore(TypeClass.DWORD, R_SP, null, 0, R_FP, -1);
+							CodeStore(TypeClass.DWord, R_SP, null, 0, R_FP, -1);
 						}
 						CodePop(R_GP);
 					}
@@ -418,6 +418,8 @@ namespace PELTELOR.ElreVia.CodeARM
 				// fewer than 4 bytes is dropped.
 				for (; ; ) {
 					instruction = binaryReader.ReadUInt32();
+					if (MotorolaByteOrder)
+						instruction = BitHelper.Swap(instruction);
 					// codePosition is a byte offset that steps by 4, one ARM word per instruction.
 					IBreakpoint bp = bpTable.GetByCodePosition((int)codePosition);
 					bool bHasBreakpoint = (bp != null);
@@ -429,7 +431,7 @@ namespace PELTELOR.ElreVia.CodeARM
 						WhatToFind flags = WhatToFind.expression;
 						ILMPreCompileSet precompileset;
 
-						IExprement e = LMServiceProvider.PreCompileSmartCodingService.FindExpressionAtSourcePosition(position, flags, out precompileset);
+						IExpression e = LMServiceProvider.PreCompileSmartCodingService.FindExpressionAtSourcePosition(position, flags, out precompileset);
 						if (e != null) {
 							tw.WriteLine("{0}", e.ToString());
 						}
@@ -491,18 +493,18 @@ namespace PELTELOR.ElreVia.CodeARM
 				if (RegSource.PartnerReg != null) {
 					Assert(RegDest.PartnerReg != null, "Incompatible register type");
 
-					SetPrecision(ref instruction, TypeClass.LREAL);
+					SetPrecision(ref instruction, TypeClass.LReal);
 
-					SetFPUReg(ref instruction, RegDest, TypeClass.LREAL, FPURegister.Fd);
+					SetFPUReg(ref instruction, RegDest, TypeClass.LReal, FPURegister.Fd);
 
-					SetFPUReg(ref instruction, RegSource, TypeClass.LREAL, FPURegister.Fm);
+					SetFPUReg(ref instruction, RegSource, TypeClass.LReal, FPURegister.Fm);
 				}
 				else {
-					SetPrecision(ref instruction, TypeClass.REAL);
+					SetPrecision(ref instruction, TypeClass.Real);
 
-					SetFPUReg(ref instruction, RegDest, TypeClass.REAL, FPURegister.Fd);
+					SetFPUReg(ref instruction, RegDest, TypeClass.Real, FPURegister.Fd);
 
-					SetFPUReg(ref instruction, RegSource, TypeClass.REAL, FPURegister.Fm);
+					SetFPUReg(ref instruction, RegSource, TypeClass.Real, FPURegister.Fm);
 				}
 
 				AppendInstruction(instruction);
@@ -784,7 +786,7 @@ namespace PELTELOR.ElreVia.CodeARM
 				Assert(typesize == 8, "Unexpected type for bit access!");
 				nBitNr -= 32;
 				// Access lower 4 bytes
-				tc = TypeClass.DWORD;
+				tc = TypeClass.DWord;
 				// Bits 32 to 63 are in the other 4-byte word of a 64-bit value. That word is at
 				// offset 4 for Intel byte order and at offset 0 for Motorola.
 				iDataTypeOffset = (MotorolaByteOrder) ? (0) : (4);        // OFFSET to lower 4 bytes
@@ -798,7 +800,8 @@ namespace PELTELOR.ElreVia.CodeARM
 
 			// RISC supports only 32 bit integer and float loads/store
 			if (((ICodeAdapter)Adapter).IsLInteger(tc) && bVersionGreaterEqualV351500) {
-				tc = TypeClass.DWORD;                  // Access lower part of 64 bit
+				tc = TypeClass.DWord;                  // Access lower part of 64 bit
+				iDataTypeOffset = (MotorolaByteOrder) ? (4) : (0);	// the lower part is the second word for Motorola
 			}
 
 			ushort shifteroperand = GetShifterOperand(nBitNr);
@@ -813,7 +816,7 @@ namespace PELTELOR.ElreVia.CodeARM
 
 					instruction = MakeEmptyInstruction(SA_COP_AL); // cond always
 					instruction = InsertBits(instruction, 1, 25, 1); // op: AND immediate
-					instruction = InsertBits(instruction, RegSrc.Num, 16, 4); // src
+					instruction = InsertBits(instruction, RegDest.Num, 16, 4); // src: the loaded word
 					instruction = InsertBits(instruction, RegDest.Num, 12, 4); // dst
 					instruction = InsertBits(instruction, shifteroperand, 0, 12); // shifteroperand
 					AppendInstruction(instruction);
@@ -838,10 +841,10 @@ namespace PELTELOR.ElreVia.CodeARM
 					if (iDataTypeOffset != 0) {
 						// The address is moved to the selected word once, before the retry loop,
 						// so a retry reloads the same word.
-						CodeOperatorConst(Operator.ADD, TypeClass.DINT, RegDest, iDataTypeOffset, ref RegDest, false);
+						CodeOperatorConst(Operator.Add, TypeClass.DInt, RegDest, iDataTypeOffset, ref RegDest, false);
 					}
 
-					IRegister newvalue = AllocateRegister(TypeClass.DWORD);
+					IRegister newvalue = AllocateRegister(TypeClass.DWord);
 
 					switch (access) {
 						case Access.SET:
@@ -881,7 +884,7 @@ namespace PELTELOR.ElreVia.CodeARM
 							else {
 								Assert(false, "Invalid bit access");
 							}
-							IRegister store_status = AllocateRegister(TypeClass.DWORD);
+							IRegister store_status = AllocateRegister(TypeClass.DWord);
 							CodeStoreExclusive(tc, RegDest, newvalue, store_status);
 
 							// A nonzero store status means the exclusive store failed, so the code
@@ -921,7 +924,7 @@ namespace PELTELOR.ElreVia.CodeARM
 							instruction = InsertBits(instruction, newvalue.Num, 12, 4);
 							instruction = InsertBits(instruction, shifteroperand, 0, 12);
 							AppendInstruction(instruction);
-							IRegister store_status = AllocateRegister(TypeClass.DWORD);
+							IRegister store_status = AllocateRegister(TypeClass.DWord);
 							CodeStoreExclusive(tc, RegDest, newvalue, store_status);
 
 							CodeJump(store_status, sLabel, false);

@@ -450,7 +450,7 @@ namespace PELTELOR.ElreVia.CodeARM
             int nRegCount = 0;
             IRegister regOdd = null;
         
-            ArrayList RegList = RegMan.GetRegisterList(RegisterType.GP);
+            ArrayList RegList = RegMan.GetRegisterList(RegisterType.GPR);
             foreach (IRegister Reg in RegList)
             {
                 if (Reg.Usage > 0)
@@ -491,7 +491,7 @@ namespace PELTELOR.ElreVia.CodeARM
         private int GetEverUsedGPRegisterMask(out ushort us, ref int nRegisterCount)
         {
             us = 0;
-            ArrayList RegList = RegMan.GetRegisterList(RegisterType.GP);
+            ArrayList RegList = RegMan.GetRegisterList(RegisterType.GPR);
             int nRegCount = 0;
             foreach (IRegister Reg in RegList)
             {

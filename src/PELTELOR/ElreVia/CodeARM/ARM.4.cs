@@ -1,5 +1,4 @@
 using PELTELOR.ElreVia.Core.LanguageModel;
-using PELTELOR.ElreVia.Core.Resources;
 using PELTELOR.ElreVia.DeviceObject;
 using PELTELOR.ElreVia.Utilities;
 using System;
@@ -77,7 +76,7 @@ namespace PELTELOR.ElreVia.CodeARM
         if (bLType)
         {
           IRegister gprOfs2 = RegMan.CreateRegister(1, RegisterType.GPR);
-          MakeRegisterPair(gprOfs, gprOfs2, TypeClass._LTIME);
+          gprOfs = MakeRegisterPair(gprOfs, gprOfs2, TypeClass.LTime);
         }
         if (bReal64FPU)
           CodeMoveGPR_to_FPR(gprOfs, retRegister);
@@ -102,7 +101,7 @@ namespace PELTELOR.ElreVia.CodeARM
 
         IRegister retRegister = null;
         if (bLType)
-          retRegister = MakeRegisterPair(ret0, ret1, TypeClass._LTIME);
+          retRegister = MakeRegisterPair(ret0, ret1, TypeClass.LTime);
         else
           retRegister = ret0;
 
@@ -125,7 +124,7 @@ namespace PELTELOR.ElreVia.CodeARM
     private TypeClass DetermineOutputType(ISignature signToCall, out IVariable varOutput)
     {
       varOutput = null;
-      TypeClass retType = TypeClass._DINT;
+      TypeClass retType = TypeClass.DInt;
       Assert(signToCall.Outputs.Length <= 1, "Invalid signature for external call");
       if (signToCall.Outputs.Length >= 1)
       {
@@ -133,12 +132,12 @@ namespace PELTELOR.ElreVia.CodeARM
         if (!Adapter.IsScalar(varOutput.CompiledType.Class) && Adapter.IsLikeScalar(varOutput.CompiledType))
         {
           // structured types that are like scalar are returned as DINT
-          retType = TypeClass._DINT;
+          retType = TypeClass.DInt;
         }
         else
         {
 
-          if (varOutput.CompiledType.Class == TypeClass._POINTER)
+          if (varOutput.CompiledType.Class == TypeClass.Pointer)
             retType = varOutput.CompiledType.BaseType.Class;
           else
           {
@@ -148,7 +147,7 @@ namespace PELTELOR.ElreVia.CodeARM
         if (!Adapter.IsScalar(retType))
         {
           AppendError("Structured return value not allowed in external function calls");
-          retType = TypeClass._DINT;
+          retType = TypeClass.DInt;
         }
       }
       return retType;
@@ -252,12 +251,12 @@ namespace PELTELOR.ElreVia.CodeARM
             if (isFPUParam)
             {
               CodeMoveFPUToGPR(reg, RegParam);
-              CodeStore(TypeClass._REAL, R_SP, null, nStackOffset, regAddressSaver, -1);
+              CodeStore(TypeClass.Real, R_SP, null, nStackOffset, regAddressSaver, -1);
             }
             else
             {
               CodeMove(reg, RegParam);
-              CodeStore(TypeClass._DINT, R_SP, null, nStackOffset, regAddressSaver, -1);
+              CodeStore(TypeClass.DInt, R_SP, null, nStackOffset, regAddressSaver, -1);
             }
             nStackOffset += 4;
           }
@@ -299,7 +298,7 @@ namespace PELTELOR.ElreVia.CodeARM
           }
           else
           {
-            tcParam = TypeClass._DINT;
+            tcParam = TypeClass.DInt;
           }
         }
         CodeStore(tcParam, R_SP, null, nStackOffset, reg, -1);
@@ -315,11 +314,11 @@ namespace PELTELOR.ElreVia.CodeARM
 
     private TypeClass CheckInputType(TypeClass tcParam, IAssignmentExpression assign)
     {
-      if (tcParam == TypeClass._STRUCT)
+      if (tcParam == TypeClass.UserDefined)
       {
         IUserdefType iudt = assign.Type as IUserdefType;
         Assert(IsInterfaceUnion(iudt), "Structured value types not allowed in external function calls");
-        tcParam = TypeClass._DINT;// pass struct by value
+        tcParam = TypeClass.DInt;// pass struct by value
       }
       return tcParam;
     }

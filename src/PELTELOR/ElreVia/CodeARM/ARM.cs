@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using PELTELOR.ElreVia.Core.LanguageModel;
 using PELTELOR.ElreVia.Utilities;
-using PELTELOR.ElreVia.Core;
 
 
 namespace PELTELOR.ElreVia.CodeARM
@@ -53,7 +52,7 @@ namespace PELTELOR.ElreVia.CodeARM
 
 			// An FPU double always uses Reg1 as the primary register with Reg2 as its partner,
 			// whatever the numbering.
-			if (tc == TypeClass.Real64 && (bFPU(tc)))
+			if (tc == TypeClass.LReal && (bFPU(tc)))
 			{
 				Reg1.PartnerReg = Reg2;
 				Reg2.PartnerReg = null;
@@ -106,19 +105,20 @@ namespace PELTELOR.ElreVia.CodeARM
 			values.AddRange(RegMan.GetRegisterList(RegisterType.GPR));
 			// The registers are sorted by number so that adjacent entries can form the even/odd
 			// consecutive pair that LDREXD/STREXD require.
-			values.Sort(_registerComparer);
+			values.Sort(new RegisterAscendingComparer());
 			for (int i = 0; i < values.Count; i++)
 			{
 				IRegister2 register1 = values[i] as IRegister2;
-				if (register1.Usage == RegisterUsage.Free && i < values.Count - 1 && register1.Num % 2 == 0)
+				if (register1.Usage == RegisterUsage.Idle && i < values.Count - 1 && register1.Num % 2 == 0)
 				{
 					IRegister2 register2 = values[i + 1] as IRegister2;
-					if (register2.Usage == RegisterUsage.Free && register1.Num+1 == register2.Num )
+					if (register2.Usage == RegisterUsage.Idle && register1.Num+1 == register2.Num )
 					{
 						register1.Use();
 						register2.Use();
-						register1.PartnerReg = register2;
-						return register1;
+						// The primary holds the low word: the even register, but the odd one under
+						// Motorola byte order, where LDREXD/STREXD put the high word in the even one.
+						return MakeRegisterPair(register1, register2, TypeClass.LWord);
 					}
 				}
 			}
@@ -182,7 +182,7 @@ namespace PELTELOR.ElreVia.CodeARM
 			// A preferred register is taken only if it is free and fits the type; otherwise one is
 			// allocated from the manager.
 			IRegister r = NextRegister;
-			if (r != null && IsSuitableRegister(r, tc) && r.Usage == RegisterUsage.Free)
+			if (r != null && IsSuitableRegister(r, tc) && r.Usage == RegisterUsage.Idle)
 			{
 				r.Use();
 				// don't know about register pair!!!
@@ -190,11 +190,11 @@ namespace PELTELOR.ElreVia.CodeARM
 				return r;
 			}
 
-			if (tc == TypeClass.Real32 && (bFPU(tc)))
+			if (tc == TypeClass.Real && (bFPU(tc)))
 			{
 				return RegMan.AllocateRegister(RegisterType.FPU);
 			}
-			else if (tc == TypeClass.Real64 && (bFPU(tc)))
+			else if (tc == TypeClass.LReal && (bFPU(tc)))
 			{
 				return RegMan.AllocateRegisterPair(RegisterType.FPU, true);
 			}
@@ -342,7 +342,7 @@ namespace PELTELOR.ElreVia.CodeARM
 						bMisaligned = (nAddress % 4 != 0);
 						break;
 					case 8:
-						if ((tc == TypeClass.Real64) && (bFPU(tc)))
+						if ((tc == TypeClass.LReal) && (bFPU(tc)))
 						{
 							bMisaligned = (nAddress % 8 != 0);
 						}
@@ -393,12 +393,12 @@ namespace PELTELOR.ElreVia.CodeARM
 			{
 				// In CE-stack mode from V3.5.7, LR and its save register are pushed first and FP
 				// separately. The epilog must pop them in the reverse order.
-				PushGPRRegisters(new IRegister[] { R_LR, R_LRSave });
-				PushGPRRegisters(new IRegister[] { R_FP });
+				CodePushRegister(new IRegister[] { R_LR, R_LRSave });
+				CodePushRegister(new IRegister[] { R_FP });
 			}
 			else
 			{
-				PushGPRRegisters(new IRegister[] { R_FP, R_LR });
+				CodePushRegister(new IRegister[] { R_FP, R_LR });
 			}
 			// In older CE-stack mode, LR is restored from its save register after the push.
 			if (_bCEStack && bVersionGreaterEqualV35700 == false)
@@ -432,12 +432,12 @@ namespace PELTELOR.ElreVia.CodeARM
 		{
 			if (_bCEStack && bVersionGreaterEqualV35700)
 			{
-				PushGPRRegisters(new IRegister[] { R_LR, R_LRSave });
-				PushGPRRegisters(new IRegister[] { R_FP });
+				CodePushRegister(new IRegister[] { R_LR, R_LRSave });
+				CodePushRegister(new IRegister[] { R_FP });
 			}
 			else
 			{
-				PushGPRRegisters(new IRegister[] { R_FP, R_LR });
+				CodePushRegister(new IRegister[] { R_FP, R_LR });
 			}
 
             // A pointer to the exception parameter (i.e. a struct of 8 bytes containing
@@ -445,7 +445,7 @@ namespace PELTELOR.ElreVia.CodeARM
             // the system's C++ layer.
             // no word alignment here because we know directly what we are reading.
             // 16 is the size of the four registers pushed on the stack.
-            CodeLoad(TypeClass.UInt64, StackPointer, null, StackDisplacement, FramePointer, -1);
+            CodeLoad(TypeClass.LWord, StackPointer, null, StackDisplacement, FramePointer, -1);
 
             if (_bCEStack && bVersionGreaterEqualV35700 == false)
 			{
@@ -787,7 +787,7 @@ namespace PELTELOR.ElreVia.CodeARM
 			m_globaldatainfo.Invalidate();
 			if (Adapter.IsReal(tcOperands))
 			{
-				CodeFPUOperator(Operator.Greater, tcOperands, Reg1, Reg2, null);
+				CodeFPUOperator(Operator.GT, tcOperands, Reg1, Reg2, null);
 			}
 			else
 			{

@@ -5,9 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.LanguageModel;
-using PELTELOR.ElreVia.Core.Online;
-using PELTELOR.ElreVia.Core.Project;
-using PELTELOR.ElreVia.Core.Utilities;
 using PELTELOR.ElreVia.Utilities;
 
 namespace PELTELOR.ElreVia.CodeARM
@@ -214,11 +211,11 @@ namespace PELTELOR.ElreVia.CodeARM
                     // real parameters are passed via FPU registers!
                     if (tcParamter == TypeClass.Real)
                     {
-                        regOut = regManOut.AllocateRegister(RegisterType.Float);
+                        regOut = regManOut.AllocateRegister(RegisterType.FPU);
                     }
                     else
                     {
-                        regOut = regManOut.AllocateRegisterPair(RegisterType.Float, true);
+                        regOut = regManOut.AllocateRegisterPair(RegisterType.FPU, true);
                     }
                 }
                 // regOut keeps the last real register allocated. If parameter iIndexParameter is
@@ -234,11 +231,11 @@ namespace PELTELOR.ElreVia.CodeARM
                 return null;
             }
 
-            IRegister ret = regManIn.GetRegister(regOut.Num, RegisterType.Float);
+            IRegister ret = regManIn.GetRegister(regOut.Num, RegisterType.FPU);
             Assert(ret.Usage == RegisterUsage.Idle && ret.PartnerReg == null, "Register already in use");
             if (regOut.PartnerReg != null)
             {
-                IRegister partner_reg = regManIn.GetRegister(regOut.PartnerReg.Num, RegisterType.Float);
+                IRegister partner_reg = regManIn.GetRegister(regOut.PartnerReg.Num, RegisterType.FPU);
                 Assert(partner_reg.Usage == RegisterUsage.Idle && partner_reg.PartnerReg == null, "Register already in use");
 
                 ret.PartnerReg = partner_reg;
@@ -295,18 +292,18 @@ namespace PELTELOR.ElreVia.CodeARM
                 if (!Adapter.IsLType(tcIn))
                 {
 
-                    ret = localRegMan.GetRegister((uint)iParamRegisterOffset, RegisterType.General);
+                    ret = localRegMan.GetRegister((uint)iParamRegisterOffset, RegisterType.GPR);
                     Assert(ret.Usage == RegisterUsage.Idle && ret.PartnerReg == null, "Register already in use");
                 }
                 else
                 {
-                    IRegister reg_lo = localRegMan.GetRegister((uint)iParamRegisterOffset, RegisterType.General);
+                    IRegister reg_lo = localRegMan.GetRegister((uint)iParamRegisterOffset, RegisterType.GPR);
                     Assert(reg_lo.Usage == RegisterUsage.Idle && reg_lo.PartnerReg == null, "Register already in use");
                     // A 64-bit value starting at r3 returns only r3. The caller then stores just
                     // one word from the register.
                     if (iParamRegisterOffset < 3)
                     {
-                        IRegister reg_hi = localRegMan.GetRegister((uint)iParamRegisterOffset + 1, RegisterType.General);
+                        IRegister reg_hi = localRegMan.GetRegister((uint)iParamRegisterOffset + 1, RegisterType.GPR);
                         Assert(reg_hi.Usage == RegisterUsage.Idle && reg_hi.PartnerReg == null, "Register already in use");
 
                         ret = MakeRegisterPair(reg_lo, reg_hi, tcIn);
@@ -380,10 +377,10 @@ namespace PELTELOR.ElreVia.CodeARM
             Assert(IsFPURegisterParameter(TypeClass.Real), "invalid cpp compatible stack");
             var regman = CreateMinimalRegisterManager(4, 5, 6, 7);
             m_regmanList.Add(regman);
-            IRegister regDest = RegMan.AllocateRegister(RegisterType.General);
-            IRegister regSource = RegMan.AllocateRegister(RegisterType.General);
-            IRegister regTemp2 = RegMan.AllocateRegister(RegisterType.General);
-            IRegister regLRM = RegMan.GetRegister(7, RegisterType.General);
+            IRegister regDest = RegMan.AllocateRegister(RegisterType.GPR);
+            IRegister regSource = RegMan.AllocateRegister(RegisterType.GPR);
+            IRegister regTemp2 = RegMan.AllocateRegister(RegisterType.GPR);
+            IRegister regLRM = RegMan.GetRegister(7, RegisterType.GPR);
             this.CodePushRegister(regDest, regSource, regTemp2, regLRM);
             int totalSize = 0;
             int inputStackOffset = 16;
@@ -435,6 +432,7 @@ namespace PELTELOR.ElreVia.CodeARM
                 else
                 {
                     totalSize = Align(totalSize, paramSize);
+                    inputStackOffset = Align(inputStackOffset, paramSize);
                     CopyCPPParameter(paramSize, regDest, inputStackOffset, this.R_SP, totalSize, regSource, regTemp2);
                     totalSize += paramSize;
                     inputStackOffset += paramSize;
@@ -459,7 +457,7 @@ namespace PELTELOR.ElreVia.CodeARM
             regTemp1.PartnerReg = null;
             if (nParamSize > 4)
             {
-                id1 = TypeClass.LongWord;
+                id1 = TypeClass.LWord;
                 regTemp1.PartnerReg = regTemp2;
 
             }
@@ -496,16 +494,16 @@ namespace PELTELOR.ElreVia.CodeARM
             Assert(Adapter.IsScalar(tcOut), "Scalar type expected");
 
             IRegister regReturn = null;
-            RegisterType rt = RegisterType.General;
+            RegisterType rt = RegisterType.GPR;
             if (IsFPURegisterParameter(tcOut))
-                rt = RegisterType.Float;
+                rt = RegisterType.FPU;
 
 
             if (Adapter.IsLType(tcOut))
             {
                 IRegister regLo = RegMan.GetRegister(0, rt);
                 IRegister regHi = RegMan.GetRegister(1, rt);
-                regReturn = MakeRegisterPair(regLo, regHi, Adapter.IsReal(tcOut) ? TypeClass.LReal : TypeClass.LongWord);
+                regReturn = MakeRegisterPair(regLo, regHi, Adapter.IsReal(tcOut) ? TypeClass.LReal : TypeClass.LWord);
             }
             else
             {
@@ -543,7 +541,7 @@ namespace PELTELOR.ElreVia.CodeARM
                 if (tc == TypeClass.Real)
                     tc = TypeClass.DWord;
                 else if (tc == TypeClass.LReal)
-                    tc = TypeClass.LongWord;
+                    tc = TypeClass.LWord;
                 CodeCPPEpilogLoad(tc, RegReturn, nOffset);
             }
             else
@@ -682,18 +680,18 @@ namespace PELTELOR.ElreVia.CodeARM
         {
             Assert(IsFPURegisterParameter(tcOut), "invalid register type for output");
             bool bLType = Adapter.IsLType(tcOut);
-            IRegister regFPUOne = this.RegMan.GetRegister(0, RegisterType.Float);
-            IRegister regFPUSecond = this.RegMan.GetRegister(1, RegisterType.Float);
+            IRegister regFPUOne = this.RegMan.GetRegister(0, RegisterType.FPU);
+            IRegister regFPUSecond = this.RegMan.GetRegister(1, RegisterType.FPU);
             bool bFPUOneUsed = regFPUOne.Usage > RegisterUsage.Idle;
             bool bFPUSecondUsed = regFPUSecond.Usage > RegisterUsage.Idle;
             if (bFPUOneUsed || (bFPUSecondUsed && bLType))
             {
                 // copy to GPR, pop all FPUs, push GPR
                 IRegister regCopy = AllocateRegister(tcOut);
-                IRegister regCopyFpu = this.RegMan.CreateRegister(0, RegisterType.Float);
+                IRegister regCopyFpu = this.RegMan.CreateRegister(0, RegisterType.FPU);
                 if (bLType)
                 {
-                    IRegister regCopyFpu2 = this.RegMan.CreateRegister(1, RegisterType.Float);
+                    IRegister regCopyFpu2 = this.RegMan.CreateRegister(1, RegisterType.FPU);
                     this.MakeRegisterPair(regCopyFpu, regCopyFpu2, TypeClass.LReal);
                 }
 
@@ -704,7 +702,7 @@ namespace PELTELOR.ElreVia.CodeARM
                 CodePopAllUsedRegisters(regCopy);
                 UseRegisterOrPair(regCopy);
 
-                Debug.Assert(regCopy.Type == RegisterType.General);
+                Debug.Assert(regCopy.Type == RegisterType.GPR);
                 return regCopy;
             }
             else

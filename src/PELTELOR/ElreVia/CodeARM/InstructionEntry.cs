@@ -399,15 +399,16 @@ namespace PELTELOR.ElreVia.CodeARM
     {
       // The stored offset is the resolved distance plus this table's own size.
       uint uiCurrent = CodeSize;
+      bool bFound = false;
       for (int i = 0; i < m_arLabels.Length; i++)
       {
         if (m_arLabels[i] == stLabel)
         {
           m_arOffsets[i] = (int)(uiCurrent + nDistance);
-          return true;
+          bFound = true;
         }
       }
-      return false;
+      return bFound;
     }
 
     public void AddLabel(string stLabel, long lValue)

@@ -1,11 +1,11 @@
 using System;
 
-namespace _3S.ElreVia.CodeARM
+namespace PELTELOR.ElreVia.CodeARM
 {
 	/// <summary>
 	/// Byte order defaults to little-endian unless MotorolaByteOrder is set.
 	/// </summary>
-	public class Options : _3S.ElreVia.Core.LanguageModel.IRiscOptions
+	public class Options : PELTELOR.ElreVia.Core.LanguageModel.IRiscOptions
 	{
 		bool m_bMotorolaByteOrder = false;
 		public bool MotorolaByteOrder
