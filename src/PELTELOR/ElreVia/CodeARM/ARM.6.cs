@@ -173,8 +173,9 @@ namespace PELTELOR.ElreVia.CodeARM
 
 		/// <summary>
 		/// One load or store of a 1, 2, 4 or 8-byte value at RegBase + RegIndex + nOffset. An 8-byte
-		/// value in core registers is two words, the primary holding the low word; an address that no
-		/// instruction encodes is first computed into R_TEMP.
+		/// value in core registers is two words, the primary holding the low word (a register without
+		/// partner takes only that); an address that no instruction encodes is first computed into
+		/// R_TEMP.
 		/// </summary>
 		private void CodeLoadStore(bool bLoad, TypeClass tc, IRegister RegBase, IRegister RegIndex, int nOffset, IRegister Reg)
 		{
@@ -182,10 +183,10 @@ namespace PELTELOR.ElreVia.CodeARM
 			bool bFPURegister = Reg.Type == RegisterType.FPU;
 			if (nSize == 8 && !bFPURegister)
 			{
-				Assert(Reg.PartnerReg != null, "Register pair expected");
 				int nLowOffset = MotorolaByteOrder ? 4 : 0;
 				CodeLoadStore(bLoad, TypeClass.DWord, RegBase, RegIndex, nOffset + nLowOffset, Reg);
-				CodeLoadStore(bLoad, TypeClass.DWord, RegBase, RegIndex, nOffset + 4 - nLowOffset, Reg.PartnerReg);
+				if (Reg.PartnerReg != null)
+					CodeLoadStore(bLoad, TypeClass.DWord, RegBase, RegIndex, nOffset + 4 - nLowOffset, Reg.PartnerReg);
 				return;
 			}
 			bool bSigned = bLoad && Adapter.IsSigned(tc) && nSize < 4;

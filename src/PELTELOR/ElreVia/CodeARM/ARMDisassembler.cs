@@ -8,7 +8,7 @@ namespace PELTELOR.ElreVia.CodeARM
   /// <summary>
   /// Disassembler for single 32-bit ARM (A32) instruction words of ARMv7 with VFPv2/v3. The text
   /// follows GNU objdump's default ARM syntax: the mnemonic with its condition suffix, a tab, then
-  /// the operands (registers r0-r10, fp, ip, sp, lr, pc; s0-s31, d0-d31). Immediates and
+  /// the operands (registers r0-r9, sl, fp, ip, sp, lr, pc; s0-s31, d0-d31). Immediates and
   /// pc-relative targets get an objdump-like "@ 0x..." comment.
   /// Decoded: data processing, multiplies, SDIV/UDIV, LDR/STR (byte, halfword, signed, double,
   /// unprivileged), LDM/STM incl. PUSH/POP, B/BL, the exclusives, and the VFP loads/stores,
@@ -20,7 +20,7 @@ namespace PELTELOR.ElreVia.CodeARM
 #region Tables
 
     private static readonly string[] s_astCondition = { "eq", "ne", "cs", "cc", "mi", "pl", "vs", "vc", "hi", "ls", "ge", "lt", "gt", "le", "", null };
-    private static readonly string[] s_astRegister = { "r0", "r1", "r2", "r3", "r4", "r5", "r6", "r7", "r8", "r9", "r10", "fp", "ip", "sp", "lr", "pc" };
+    private static readonly string[] s_astRegister = { "r0", "r1", "r2", "r3", "r4", "r5", "r6", "r7", "r8", "r9", "sl", "fp", "ip", "sp", "lr", "pc" };
     private static readonly string[] s_astDataProcessing = { "and", "eor", "sub", "rsb", "add", "adc", "sbc", "rsc", "tst", "teq", "cmp", "cmn", "orr", "mov", "bic", "mvn" };
     private static readonly string[] s_astShift = { "lsl", "lsr", "asr", "ror" };
     /// <summary>Indexed by bits 23:21.</summary>

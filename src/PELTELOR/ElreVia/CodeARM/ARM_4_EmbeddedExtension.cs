@@ -687,7 +687,7 @@ namespace PELTELOR.ElreVia.CodeARM
             if (bFPUOneUsed || (bFPUSecondUsed && bLType))
             {
                 // copy to GPR, pop all FPUs, push GPR
-                IRegister regCopy = AllocateRegister(tcOut);
+                IRegister regCopy = AllocateRegister(bLType ? TypeClass.LWord : TypeClass.DWord);
                 IRegister regCopyFpu = this.RegMan.CreateRegister(0, RegisterType.FPU);
                 if (bLType)
                 {
@@ -695,7 +695,7 @@ namespace PELTELOR.ElreVia.CodeARM
                     this.MakeRegisterPair(regCopyFpu, regCopyFpu2, TypeClass.LReal);
                 }
 
-                CodeMove(regCopyFpu, regCopy);
+                CodeMoveFPR_to_GPR(regCopyFpu, regCopy);
                 // The copy is marked free during the pop so it is not treated as a saved register,
                 // then reclaimed afterwards.
                 FreeRegisterOrPair(regCopy);
