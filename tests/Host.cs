@@ -80,6 +80,13 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
 			return lines.ToArray();
 		}
 
+		/// <summary>Compares a listing with the expected lines (one a line, tabs written as blanks).</summary>
+		public static void AssertListing(string stExpected, IEnumerable<string> listing)
+		{
+			string[] expected = stExpected.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
+			Assert.Equal(expected, listing.Select(line => line.Replace('\t', ' ')).ToArray());
+		}
+
 		public uint Word(int nOffset)
 		{
 			uint ui = BitConverter.ToUInt32(Code.Code, nOffset);
