@@ -65,7 +65,10 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
 			IRegister regByte = BackEnd.AllocateRegister(TypeClass.Byte);
 			BackEnd.CodeLoadConstant(count, TypeClass.DInt, regCount);
 			string stLoop = BackEnd.DefineLabel("__memcopy" + (m_nLabel++));
-			CopyByte(RegSrc, RegDest, regByte);
+			BackEnd.CodeLoad(TypeClass.Byte, RegSrc, null, 0, regByte);
+			BackEnd.CodeStore(TypeClass.Byte, RegDest, null, 0, regByte);
+			BackEnd.CodeIncrement(RegSrc, 1);
+			BackEnd.CodeIncrement(RegDest, 1);
 			BackEnd.CodeOperatorConst(Operator.Add, TypeClass.DInt, regCount, -1, ref regCount, false);
 			BackEnd.CodeJump(Operator.NE, TypeClass.DInt, regCount, 0, stLoop);
 			BackEnd.FreeRegister(regByte);
@@ -92,14 +95,6 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
 			BackEnd.DefineLabel(stEnd);
 			BackEnd.FreeRegister(regByte);
 			BackEnd.FreeRegister(regCount);
-		}
-
-		private void CopyByte(IRegister RegSrc, IRegister RegDest, IRegister regByte)
-		{
-			BackEnd.CodeLoad(TypeClass.Byte, RegSrc, null, 0, regByte);
-			BackEnd.CodeStore(TypeClass.Byte, RegDest, null, 0, regByte);
-			BackEnd.CodeIncrement(RegSrc, 1);
-			BackEnd.CodeIncrement(RegDest, 1);
 		}
 	}
 }

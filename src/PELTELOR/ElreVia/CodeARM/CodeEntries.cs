@@ -27,24 +27,16 @@ namespace PELTELOR.ElreVia.CodeARM
   }
 
   /// <summary>
-  /// A comment in the code, or an error message of the back end; it takes no room.
+  /// An entry of the code that is no instruction: it takes no breakpoint, refers to no label and
+  /// carries no relocation unless it says so.
   /// </summary>
-  public class CommentEntry : IRiscCompiledCodeEntry
+  public abstract class DataEntry : IRiscCompiledCodeEntry
   {
-    public CommentEntry(string stText, bool bError)
-    {
-      m_stText = stText;
-      m_bError = bError;
-    }
+    public abstract uint CodeSize { get; }
 
-    public uint CodeSize
-    {
-      get { return 0; }
-    }
+    public abstract void WriteCode(BinaryWriter bw, IRiscBackEnd BackEnd);
 
-    public void WriteCode(BinaryWriter bw, IRiscBackEnd BackEnd)
-    {
-    }
+    public abstract bool Disassemble(uint uiStartAddress, StringBuilder sb, IRiscBackEnd BackEnd);
 
     public bool IsInstruction()
     {
@@ -62,7 +54,7 @@ namespace PELTELOR.ElreVia.CodeARM
       return false;
     }
 
-    public void AddRelocations(IRiscRelocationList rl, int nCurrentOffset)
+    public virtual void AddRelocations(IRiscRelocationList rl, int nCurrentOffset)
     {
     }
 
@@ -70,13 +62,39 @@ namespace PELTELOR.ElreVia.CodeARM
     {
     }
 
-    public bool Disassemble(uint uiStartAddress, StringBuilder sb, IRiscBackEnd BackEnd)
+    public virtual string ErrorMessage
+    {
+      get { return null; }
+    }
+  }
+
+  /// <summary>
+  /// A comment in the code, or an error message of the back end; it takes no room.
+  /// </summary>
+  public class CommentEntry : DataEntry
+  {
+    public CommentEntry(string stText, bool bError)
+    {
+      m_stText = stText;
+      m_bError = bError;
+    }
+
+    public override uint CodeSize
+    {
+      get { return 0; }
+    }
+
+    public override void WriteCode(BinaryWriter bw, IRiscBackEnd BackEnd)
+    {
+    }
+
+    public override bool Disassemble(uint uiStartAddress, StringBuilder sb, IRiscBackEnd BackEnd)
     {
       sb.Append((m_bError ? "; ERROR: " : "; ") + m_stText);
       return true;
     }
 
-    public string ErrorMessage
+    public override string ErrorMessage
     {
       get { return m_bError ? m_stText : null; }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using PELTELOR.ElreVia.Core.LanguageModel;
@@ -45,7 +44,7 @@ namespace PELTELOR.ElreVia.CodeARM
   /// The literal pool after a routine's return: each constant once, and the pc-relative loads
   /// (LDR, VLDR) that read it.
   /// </summary>
-  public class ConstantTable : IRiscCompiledCodeEntry
+  public class ConstantTable : DataEntry
   {
     #region Others
 
@@ -89,13 +88,13 @@ namespace PELTELOR.ElreVia.CodeARM
       return bResolved;
     }
 
-    public uint CodeSize
+    public override uint CodeSize
     {
       get { return (uint)EntryOffset(m_alEntries.Count); }
     }
 
     /// <summary>Words in the target's byte order; a 64-bit constant's high word first on Motorola.</summary>
-    public void WriteCode(BinaryWriter bw, IRiscBackEnd BackEnd)
+    public override void WriteCode(BinaryWriter bw, IRiscBackEnd BackEnd)
     {
       foreach (ConstantTableEntry entry in m_alEntries)
       {
@@ -116,23 +115,7 @@ namespace PELTELOR.ElreVia.CodeARM
       }
     }
 
-    public bool IsInstruction()
-    {
-      return false;
-    }
-
-    public IBreakpoint Breakpoint
-    {
-      get { return null; }
-      set { Debug.Assert(false); }
-    }
-
-    public bool ResolveLabel(int nDistance, string stLabel, IRiscBackEnd BackEnd)
-    {
-      return false;
-    }
-
-    public void AddRelocations(IRiscRelocationList rl, int nCurrentOffset)
+    public override void AddRelocations(IRiscRelocationList rl, int nCurrentOffset)
     {
       for (int i = 0; i < m_alEntries.Count; i++)
       {
@@ -141,20 +124,11 @@ namespace PELTELOR.ElreVia.CodeARM
       }
     }
 
-    public void AddBreakpointSuccessors(int nCurrentOffset, IRiscCompiledCode rcc)
-    {
-    }
-
-    public bool Disassemble(uint uiStartAddress, StringBuilder sb, IRiscBackEnd BackEnd)
+    public override bool Disassemble(uint uiStartAddress, StringBuilder sb, IRiscBackEnd BackEnd)
     {
       for (int i = 0; i < m_alEntries.Count; i++)
         sb.AppendFormat("{0:X8}    {1:X16}:\t.constant\r\n", uiStartAddress + EntryOffset(i), m_alEntries[i].ConstValue);
       return true;
-    }
-
-    public string ErrorMessage
-    {
-      get { return null; }
     }
 
     private int EntryOffset(int iEntry)
@@ -179,7 +153,7 @@ namespace PELTELOR.ElreVia.CodeARM
   /// <summary>
   /// A string constant in the code stream, its bytes padded with zeros to whole words.
   /// </summary>
-  public class StringConstantEntry : IRiscCompiledCodeEntry
+  public class StringConstantEntry : DataEntry
   {
     public StringConstantEntry(string st, byte[] bytes, TypeClass tc)
     {
@@ -187,50 +161,21 @@ namespace PELTELOR.ElreVia.CodeARM
       m_bytes = bytes;
     }
 
-    public uint CodeSize
+    public override uint CodeSize
     {
       get { return (uint)(m_bytes.Length + 3) & ~3u; }
     }
 
-    public void WriteCode(BinaryWriter bw, IRiscBackEnd BackEnd)
+    public override void WriteCode(BinaryWriter bw, IRiscBackEnd BackEnd)
     {
       bw.Write(m_bytes);
       bw.Write(new byte[CodeSize - m_bytes.Length]);
     }
 
-    public bool IsInstruction()
-    {
-      return false;
-    }
-
-    public IBreakpoint Breakpoint
-    {
-      get { return null; }
-      set { Debug.Assert(false); }
-    }
-
-    public bool ResolveLabel(int nDistance, string stLabel, IRiscBackEnd BackEnd)
-    {
-      return false;
-    }
-
-    public void AddRelocations(IRiscRelocationList rl, int nCurrentOffset)
-    {
-    }
-
-    public void AddBreakpointSuccessors(int nCurrentOffset, IRiscCompiledCode rcc)
-    {
-    }
-
-    public bool Disassemble(uint uiStartAddress, StringBuilder sb, IRiscBackEnd BackEnd)
+    public override bool Disassemble(uint uiStartAddress, StringBuilder sb, IRiscBackEnd BackEnd)
     {
       sb.AppendFormat("{0:X8}    \t.string \"{1}\"", uiStartAddress, m_st);
       return true;
-    }
-
-    public string ErrorMessage
-    {
-      get { return null; }
     }
 
     private string m_st;
