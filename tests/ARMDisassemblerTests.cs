@@ -14,7 +14,7 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
 
     /// <summary>
     /// Rotated immediates (non-canonical rotations as "#imm8, rot"), shifts (MOV with a shift is the
-    /// shift itself, lsr #0 is lsr #32, ror #0 is rrx), S and condition suffixes, multiplies.
+    /// shift itself, lsr #0 is lsr #32, ror #0 is rrx), S and condition suffixes.
     /// </summary>
     [Theory]
     [InlineData(0x60000000u, 0u, "andvs\tr0, r0, r0")]
@@ -28,8 +28,6 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
     [InlineData(0xE0800061u, 0u, "add\tr0, r0, r1, rrx")]
     [InlineData(0xE3500000u, 0u, "cmp\tr0, #0")]
     [InlineData(0xE1A00000u, 0u, "nop")]
-    [InlineData(0xE0201392u, 0u, "mla\tr0, r2, r3, r1")]
-    [InlineData(0xE710F211u, 0u, "sdiv\tr0, r1, r2")]
     public void DataProcessing(uint uiInstruction, uint uiAddress, string stExpected)
     {
       Assert.Equal(stExpected, Disassemble(uiInstruction, uiAddress));
@@ -118,7 +116,7 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
     [InlineData(0xECBD8A01u, 0u, "vpop\t{s16}")]
     [InlineData(0xED300B04u, 0u, "vldmdb\tr0!, {d0-d1}")]
     [InlineData(0x1E300A01u, 0u, "vaddne.f32\ts0, s0, s2")]
-    [InlineData(0xEE200A41u, 0u, "vnmul.f32\ts0, s0, s2")]
+    [InlineData(0xEE800B01u, 0u, "vdiv.f64\td0, d0, d1")]
     [InlineData(0xEEB50AC0u, 0u, "vcmpe.f32\ts0, #0.0")]
     [InlineData(0xEEF1FA10u, 0u, "vmrs\tAPSR_nzcv, fpscr")]
     [InlineData(0xEEB70BC0u, 0u, "vcvt.f32.f64\ts0, d0")]
@@ -130,13 +128,14 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
     }
 
     /// <summary>
-    /// udf, an undefined media word, MOV with Rn set, cdp p0, the unconditional space and FSTMX.
+    /// udf, an undefined media word, MOV with Rn set, cdp p0, the unconditional space, FSTMX, and
+    /// what the back end never emits: MLA, SDIV, VMLA, VMSR, LDRT.
     /// </summary>
     [Fact]
     public void UndecodableWordsAppendNothing()
     {
       StringBuilder sb = new StringBuilder("x");
-      foreach (uint uiInstruction in new uint[] { 0xE7F000F0, 0xE6000010, 0xE1A10000, 0xEE000000, 0xF57FF01F, 0xED2D8B11 })
+      foreach (uint uiInstruction in new uint[] { 0xE7F000F0, 0xE6000010, 0xE1A10000, 0xEE000000, 0xF57FF01F, 0xED2D8B11, 0xE0201392, 0xE710F211, 0xEE000A01, 0xEEE10A10, 0xE4B10004 })
         Assert.False(ARMDisassembler.DisassembleInstruction(uiInstruction, 0, sb));
       Assert.Equal("x", sb.ToString());
     }

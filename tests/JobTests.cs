@@ -532,7 +532,7 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
 			Host.AssertListing(@"
 				mov r1, lr
 				bl 0x1c
-				strbtvs r6, [r3], #-609
+				INVALID INSTRUCTION!
 				andeq r0, r0, r5, rrx
 				mov r0, lr
 				mov lr, r1
@@ -565,7 +565,7 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
 				host.BackEnd.CodeMemcopy(d, s, 4);
 				host.BackEnd.FreeRegister(s);
 				host.BackEnd.FreeRegister(d);
-			}).Skip(3).SkipLast(2));
+			}).Skip(3).SkipLast(2).Where(line => line.Length > 0));
 			Assert.Equal("abcde\0\0\0", Encoding.ASCII.GetString(host.Code.Code, 0x14, 8));
 		}
 	}

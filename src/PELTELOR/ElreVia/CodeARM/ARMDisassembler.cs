@@ -10,9 +10,9 @@ namespace PELTELOR.ElreVia.CodeARM
   /// follows GNU objdump's default ARM syntax: the mnemonic with its condition suffix, a tab, then
   /// the operands (registers r0-r9, sl, fp, ip, sp, lr, pc; s0-s31, d0-d31). Immediates and
   /// pc-relative targets get an objdump-like "@ 0x..." comment.
-  /// Decoded: data processing, multiplies, SDIV/UDIV, LDR/STR (byte, halfword, signed, double,
-  /// unprivileged), LDM/STM incl. PUSH/POP, B/BL, the exclusives, and the VFP loads/stores,
-  /// register transfers, arithmetic, compares and conversions. Any other word, and any word whose
+  /// Decoded: what the back end emits, i.e. data processing, LDR/STR (byte, halfword, signed,
+  /// double), LDM/STM incl. PUSH/POP, B/BL, the exclusives, and the VFP loads/stores, register
+  /// transfers, arithmetic, compares, VMRS and conversions. Any other word, and any word whose
   /// encoding is undefined or unpredictable, is refused.
   /// </summary>
   public static class ARMDisassembler
@@ -23,8 +23,6 @@ namespace PELTELOR.ElreVia.CodeARM
     private static readonly string[] s_astRegister = { "r0", "r1", "r2", "r3", "r4", "r5", "r6", "r7", "r8", "r9", "sl", "fp", "ip", "sp", "lr", "pc" };
     private static readonly string[] s_astDataProcessing = { "and", "eor", "sub", "rsb", "add", "adc", "sbc", "rsc", "tst", "teq", "cmp", "cmn", "orr", "mov", "bic", "mvn" };
     private static readonly string[] s_astShift = { "lsl", "lsr", "asr", "ror" };
-    /// <summary>Indexed by bits 23:21.</summary>
-    private static readonly string[] s_astMultiply = { "mul", "mla", "umaal", "mls", "umull", "umlal", "smull", "smlal" };
     /// <summary>Indexed by L (bit 20) * 4 + op2 (bits 6:5).</summary>
     private static readonly string[] s_astExtraLoadStore = { null, "strh", "ldrd", "strd", null, "ldrh", "ldrsb", "ldrsh" };
     /// <summary>Indexed by L (bit 20) * 4 + op (bits 22:21).</summary>
@@ -32,9 +30,7 @@ namespace PELTELOR.ElreVia.CodeARM
     /// <summary>Indexed by P (bit 24) * 2 + U (bit 23).</summary>
     private static readonly string[] s_astBlockMode = { "da", "", "db", "ib" };
     /// <summary>Indexed by opc1 (bits 23, 21:20) * 2 + opc3 (bit 6).</summary>
-    private static readonly string[] s_astVfpArithmetic = { "vmla", "vmls", "vnmls", "vnmla", "vmul", "vnmul", "vadd", "vsub", "vdiv", null };
-    /// <summary>VFP system registers of VMRS/VMSR, indexed by bits 19:16.</summary>
-    private static readonly string[] s_astVfpSystem = { "fpsid", "fpscr", null, null, null, null, "mvfr1", "mvfr0", "fpexc", null, null, null, null, null, null, null };
+    private static readonly string[] s_astVfpArithmetic = { null, null, null, null, "vmul", null, "vadd", "vsub", "vdiv", null };
 
 #endregion
 
@@ -73,13 +69,13 @@ namespace PELTELOR.ElreVia.CodeARM
             return DecodeDataProcessing(ui, stCond);
           if ((ui & 0x60) != 0)
             return DecodeExtraLoadStore(ui, uiAddress, stCond);
-          return IsSet(ui, 24) ? DecodeExclusive(ui, stCond) : DecodeMultiply(ui, stCond);
+          return IsSet(ui, 24) ? DecodeExclusive(ui, stCond) : null;
         case 1:
           return DecodeDataProcessing(ui, stCond);
         case 2:
           return DecodeLoadStore(ui, uiAddress, stCond);
         case 3:
-          return IsSet(ui, 4) ? DecodeDivide(ui, stCond) : DecodeLoadStore(ui, uiAddress, stCond);
+          return IsSet(ui, 4) ? null : DecodeLoadStore(ui, uiAddress, stCond);
         case 4:
           return DecodeBlockTransfer(ui, stCond);
         case 5:
@@ -134,35 +130,6 @@ namespace PELTELOR.ElreVia.CodeARM
     }
 
     /// <summary>
-    /// MUL, MLA, UMAAL, MLS and the long multiplies (bits 27:24 = 0000, bits 7:4 = 1001).
-    /// </summary>
-    private static string DecodeMultiply(uint ui, string stCond)
-    {
-      uint uiOp = Bits(ui, 21, 3), uiHigh = Bits(ui, 16, 4), uiLow = Bits(ui, 12, 4);
-      bool bS = IsSet(ui, 20);
-      if ((bS && (uiOp == 2 || uiOp == 3)) || uiHigh == 15 || (ui & 0xF) == 15 || Bits(ui, 8, 4) == 15 || (uiOp != 0 && uiLow == 15))
-        return null;
-      string stText = s_astMultiply[uiOp] + (bS ? "s" : "") + stCond + "\t";
-      string stSources = Reg(ui & 0xF) + ", " + Reg(Bits(ui, 8, 4));
-      if (uiOp == 2 || uiOp >= 4)
-        return uiLow == uiHigh ? null : stText + Reg(uiLow) + ", " + Reg(uiHigh) + ", " + stSources;
-      if (uiOp == 0)
-        return uiLow != 0 ? null : stText + Reg(uiHigh) + ", " + stSources;
-      return stText + Reg(uiHigh) + ", " + stSources + ", " + Reg(uiLow);
-    }
-
-    /// <summary>
-    /// SDIV and UDIV (the only media instructions decoded).
-    /// </summary>
-    private static string DecodeDivide(uint ui, string stCond)
-    {
-      uint uiMasked = ui & 0x0FF0F0F0;
-      if (uiMasked != 0x0710F010 && uiMasked != 0x0730F010)
-        return null;
-      return (IsSet(ui, 21) ? "udiv" : "sdiv") + stCond + "\t" + Reg(Bits(ui, 16, 4)) + ", " + Reg(ui & 0xF) + ", " + Reg(Bits(ui, 8, 4));
-    }
-
-    /// <summary>
     /// LDREX/STREX and their byte, halfword and doubleword forms (bits 27:23 = 00011).
     /// </summary>
     private static string DecodeExclusive(uint ui, string stCond)
@@ -185,8 +152,8 @@ namespace PELTELOR.ElreVia.CodeARM
     }
 
     /// <summary>
-    /// LDR/STR/LDRB/STRB (and the unprivileged T forms) with an immediate or a shifted register
-    /// offset. The single-register push and pop of the stack are shown as push/pop.
+    /// LDR/STR/LDRB/STRB with an immediate or a shifted register offset (not the unprivileged T
+    /// forms). The single-register push and pop of the stack are shown as push/pop.
     /// </summary>
     private static string DecodeLoadStore(uint ui, uint uiAddress, string stCond)
     {
@@ -194,14 +161,13 @@ namespace PELTELOR.ElreVia.CodeARM
       uint uiRt = Bits(ui, 12, 4);
       if (!bRegister && Bits(ui, 16, 4) == 13 && (ui & 0xFFF) == 4 && Bits(ui, 21, 4) == (bL ? 4u : 9u))
         return (bL ? "pop" : "push") + stCond + "\t{" + Reg(uiRt) + "}";
-      bool bUnprivileged = !IsSet(ui, 24) && IsSet(ui, 21);
-      if (uiRt == 15 && (bUnprivileged || IsSet(ui, 22)))
+      if ((!IsSet(ui, 24) && IsSet(ui, 21)) || (uiRt == 15 && IsSet(ui, 22)))
         return null;
       string stAddress = bRegister ? FormatAddress(ui, uiAddress, (IsSet(ui, 23) ? "" : "-") + Reg(ui & 0xF) + FormatShift(ui), 0)
                                    : FormatAddress(ui, uiAddress, null, ui & 0xFFF);
       if (stAddress == null)
         return null;
-      return (bL ? "ldr" : "str") + (IsSet(ui, 22) ? "b" : "") + (bUnprivileged ? "t" : "") + stCond + "\t" + Reg(uiRt) + ", " + stAddress;
+      return (bL ? "ldr" : "str") + (IsSet(ui, 22) ? "b" : "") + stCond + "\t" + Reg(uiRt) + ", " + stAddress;
     }
 
     /// <summary>
@@ -321,8 +287,8 @@ namespace PELTELOR.ElreVia.CodeARM
     }
 
     /// <summary>
-    /// Moves between a core register and an s register, a d register scalar or a VFP system
-    /// register (VMRS/VMSR).
+    /// Moves between a core register and an s register or a 32-bit d register scalar, and VMRS
+    /// of FPSCR.
     /// </summary>
     private static string DecodeVfpTransfer(uint ui, string stCond)
     {
@@ -338,44 +304,20 @@ namespace PELTELOR.ElreVia.CodeARM
           stOther = VfpReg(ui, false, 16, 7);
           return "vmov" + stCond + "\t" + (bL ? stCore + ", " + stOther : stOther + ", " + stCore);
         }
-        stOther = s_astVfpSystem[Bits(ui, 16, 4)];
-        if ((ui & 0x00E000EF) != 0x00E00000 || stOther == null || (uiRt == 15 && (!bL || stOther != "fpscr")))
+        if ((ui & 0x00EF00EF) != 0x00E10000 || !bL)
           return null;
-        if (bL)
-          return "vmrs" + stCond + "\t" + (uiRt == 15 ? "APSR_nzcv" : stCore) + ", " + stOther;
-        return "vmsr" + stCond + "\t" + stOther + ", " + stCore;
+        return "vmrs" + stCond + "\t" + (uiRt == 15 ? "APSR_nzcv" : stCore) + ", fpscr";
       }
-      // scalar: opc1 (bits 22:21) and opc2 (bits 6:5) give the size and the index
-      uint uiOpc = (Bits(ui, 21, 2) << 2) | Bits(ui, 5, 2);
-      bool bU = IsSet(ui, 23);
-      int iSize;
-      uint uiIndex;
-      if ((uiOpc & 8) != 0)
-      {
-        iSize = 8;
-        uiIndex = uiOpc & 7;
-      }
-      else if ((uiOpc & 1) != 0)
-      {
-        iSize = 16;
-        uiIndex = (uiOpc >> 1) & 3;
-      }
-      else
-      {
-        iSize = 32;
-        uiIndex = uiOpc >> 2;
-      }
-      if ((ui & 0xF) != 0 || uiRt == 15 || (iSize == 32 && (uiOpc & 3) != 0) || (bU && (!bL || iSize == 32)))
+      // scalar: bit 21 gives the index; only the 32-bit form (bits 23:22 and 6:5 zero)
+      if ((ui & 0x00C0006F) != 0 || uiRt == 15)
         return null;
-      stOther = VfpReg(ui, true, 16, 7) + "[" + uiIndex + "]";
-      if (!bL)
-        return "vmov" + stCond + "." + iSize + "\t" + stOther + ", " + stCore;
-      return "vmov" + stCond + (iSize == 32 ? ".32" : (bU ? ".u" : ".s") + iSize) + "\t" + stCore + ", " + stOther;
+      stOther = VfpReg(ui, true, 16, 7) + "[" + Bits(ui, 21, 1) + "]";
+      return "vmov" + stCond + ".32\t" + (bL ? stCore + ", " + stOther : stOther + ", " + stCore);
     }
 
     /// <summary>
-    /// VFP data processing: the three-register arithmetic, VMOV (immediate and register), VABS,
-    /// VNEG, VSQRT, VCMP/VCMPE and the conversions between f32/f64 and s32/u32.
+    /// VFP data processing: VADD, VSUB, VMUL, VDIV, VMOV (register), VABS, VNEG, VSQRT,
+    /// VCMP/VCMPE and the conversions between f32/f64 and s32/u32.
     /// </summary>
     private static string DecodeVfpDataProcessing(uint ui, string stCond)
     {
@@ -391,14 +333,7 @@ namespace PELTELOR.ElreVia.CodeARM
       if (uiOpc1 != 7)
         return null;
       if (!IsSet(ui, 6))
-      {
-        // VMOV immediate: objdump shows the encoded imm8 and its single precision expansion
-        if ((ui & 0xA0) != 0)
-          return null;
-        uint uiImm = (Bits(ui, 16, 4) << 4) | (ui & 0xF);
-        uint uiSingle = (Bits(uiImm, 7, 1) << 31) | (IsSet(uiImm, 6) ? 0x3E000000u : 0x40000000u) | ((uiImm & 0x3F) << 19);
-        return "vmov" + stCond + stType + "\t" + stVd + ", #" + uiImm + "\t@ 0x" + uiSingle.ToString("x");
-      }
+        return null;
       string stSd = VfpReg(ui, false, 12, 22), stSm = VfpReg(ui, false, 0, 5);
       switch (Bits(ui, 16, 4))
       {
