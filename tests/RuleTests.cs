@@ -104,6 +104,27 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
 			Assert.Equal(new[] { new Relocation(0x38, 1, -1) }, (RelocationList)host.Code.Relocations);
 		}
 
+		/// <summary>ADD of words, ADDS/ADC of the two halves of a 64-bit pair, VADD of reals on the FPU.</summary>
+		[Fact]
+		public void AdditionByType()
+		{
+			Host host = new Host();
+			Host.AssertListing(@"
+				add r2, r0, r1
+				adds r4, r0, r2
+				adc r5, r1, r3
+				vadd.f64 d2, d0, d1", host.Compile(() =>
+			{
+				foreach (TypeClass tc in new[] { TypeClass.DInt, TypeClass.LInt, TypeClass.LReal })
+				{
+					IRegister a = host.BackEnd.AllocateRegister(tc), b = host.BackEnd.AllocateRegister(tc), sum = null;
+					host.BackEnd.CodeOperator(Operator.Add, tc, a, b, ref sum);
+					foreach (IRegister reg in new[] { a, b, sum })
+						host.BackEnd.FreeRegister(reg);
+				}
+			}).Skip(4).SkipLast(3));
+		}
+
 		[Fact]
 		public void ConstantOutOfTheLoadsReachIsReported()
 		{

@@ -179,7 +179,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
 			foreach ((int iEntry, string stLabel) in m_labelUses)
 			{
 				IRiscCompiledCodeEntry entry = m_entries[iEntry];
-				if (!m_labels.TryGetValue(stLabel, out int iLabelEntry))
+				if (stLabel == null || !m_labels.TryGetValue(stLabel, out int iLabelEntry))
 					m_generateMessages.Add("Undefined label: " + stLabel);
 				else if (!entry.ResolveLabel(arOffsets[iLabelEntry] - (arOffsets[iEntry] + (int)entry.CodeSize), stLabel, m_backEnd))
 					m_generateMessages.Add("Label out of reach: " + stLabel);
