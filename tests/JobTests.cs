@@ -338,6 +338,9 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
 				host.BackEnd.FreeRegister(result);
 			}));
 			Assert.Equal((RegisterType.GPR, 0u), (result.Type, result.Num));
+			Breakpoint bp = Assert.Single((BreakpointList)host.Code.Breakpoints);
+			Assert.Equal(0x44, bp.CodePosition);
+			Assert.Equal(new[] { 0x48 }, bp.Successors);
 		}
 
 		/// <summary>Under Clang with a double FPU, REAL and LREAL pass in s0 and d1, the result in d0.</summary>

@@ -129,7 +129,6 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
 		public byte[] Code { get; private set; }
 		public IBreakpointList Breakpoints { get; private set; }
 		public IRiscRelocationList Relocations { get; private set; }
-		public IReadOnlyList<IRiscCompiledCodeEntry> Entries => m_entries;
 
 		public IList<string> Messages
 		{

@@ -39,11 +39,6 @@ namespace PELTELOR.ElreVia.CodeARM
 			EverUsed = false;
 			PartnerReg = null;
 		}
-
-		public override string ToString()
-		{
-			return (Type == RegisterType.FPU ? "s" : "r") + Num;
-		}
 	}
 
 	/// <summary>
