@@ -343,6 +343,35 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
 			Assert.Equal(new[] { 0x48 }, bp.Successors);
 		}
 
+		/// <summary>Without Clang an LINT that starts in r3 passes its low word there, its high word at [sp].</summary>
+		[Fact]
+		public void ExternalCallSplitsALongParameterBetweenR3AndTheStack()
+		{
+			Host host = new Host();
+			Variable[] inputs = { Var("a", TypeClass.DInt, 4, 0), Var("b", TypeClass.DInt, 4, 4), Var("c", TypeClass.DInt, 4, 8), Var("d", TypeClass.LInt, 8, 12) };
+			Signature sign = new Signature { Name = "h", POUType = Operator.CFunction, Outputs = new IVariable[] { Var("ret", TypeClass.DInt, 4, 0) }, AllInputs = inputs };
+			CallExpression call = new CallExpression("h", new IAssignmentExpression[] { Input(inputs[0], 1), Input(inputs[1], 2), Input(inputs[2], 3), Input(inputs[3], 0x0000000500000004) });
+			Host.AssertListing(@"
+				push {fp, lr}
+				mov fp, sp
+				push {r0, r1, r2, r3, r4, r5}
+				sub sp, sp, #8
+				mov r0, #1
+				mov r1, #2
+				mov r2, #3
+				mov r4, #4
+				mov r5, #5
+				mov r3, r4
+				str r5, [sp]
+				mov r4, #16384
+				mov lr, pc
+				mov pc, r4
+				BP add sp, sp, #8
+				pop {r0, r1, r2, r3, r4, r5}
+				pop {fp, pc}", host.Compile(() => host.BackEnd.FreeRegister(host.Arm.GenerateExternalFunctionCall(call, sign, new ConstantExpression(0x4000, TypeClass.Pointer)))));
+			Assert.Empty(host.Code.Messages);
+		}
+
 		/// <summary>Under Clang with a double FPU, REAL and LREAL pass in s0 and d1, the result in d0.</summary>
 		[Fact]
 		public void ExternalCallPassesRealsInFPURegistersUnderClang()

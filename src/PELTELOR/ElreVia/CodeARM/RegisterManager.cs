@@ -117,6 +117,7 @@ namespace PELTELOR.ElreVia.CodeARM
 			reg.Free();
 			if (reg.PartnerReg != null)
 				reg.PartnerReg.Free();
+			reg.PartnerReg = null;
 		}
 
 		public IRegister GetRegister(uint uiNum, RegisterType type)
