@@ -420,9 +420,8 @@ namespace PELTELOR.ElreVia.CodeARM
     #region LLVM Helper
 
     /// <summary>
-    /// Registers numbered above 3 sort by number and go ahead of R0-R3. Any pair that includes a
-    /// lower register returns a fixed answer that does not depend on their order, so the comparison
-    /// is not symmetric.
+    /// Registers numbered above 3 go ahead of R0-R3; within each of the two groups the registers
+    /// sort by number.
     /// </summary>
     private class RegisterAscendingComparer : System.Collections.IComparer
     {
@@ -432,7 +431,7 @@ namespace PELTELOR.ElreVia.CodeARM
         IRegister reg2 = y as IRegister;
         bool bRealParam1 = reg1.Num > 3;
         bool bRealParam2 = reg2.Num > 3;
-        if (bRealParam1 && bRealParam2)
+        if (bRealParam1 == bRealParam2)
           return reg1.Num.CompareTo(reg2.Num);
         if (bRealParam1) return -1;// Leave order as-is (regular parameters to the left
         return 1;// Leave order as-is (regular parameters to the left
