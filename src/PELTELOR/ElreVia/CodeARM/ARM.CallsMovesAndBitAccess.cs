@@ -44,20 +44,20 @@ namespace PELTELOR.ElreVia.CodeARM
 
 			// This counts 4-byte stack slots, not bytes. FP registers add one slot each so the
 			// parity check below sees the whole frame.
-			UInt32 codegenStackBytes = 0;
+			UInt32 codegenStackSlots = 0;
 
 			// This counts only the GPR slots. RecordCodegenStack is given just this, so the FP
 			// slots are not recorded here.
-			UInt32 uiLastUsedGPR = 0;
+			UInt32 uiGPRSlots = 0;
 
 			ArrayList registerlist1 = RegMan.GetRegisterList(RegisterType.GPR);
-			foreach (IRegister registerGPU in registerlist1) {
+			foreach (IRegister registerGPR in registerlist1) {
 				// Callee-saved registers are preserved by the callee, so only live caller-saved
 				// registers need a save.
-				if (registerGPU.Usage > 0 && !IsCalleeSavedRegister(registerGPU)) {
-					SetRegister(ref usGPRRegList, registerGPU);
-					codegenStackBytes++;
-					uiLastUsedGPR++;
+				if (registerGPR.Usage > 0 && !IsCalleeSavedRegister(registerGPR)) {
+					SetRegister(ref usGPRRegList, registerGPR);
+					codegenStackSlots++;
+					uiGPRSlots++;
 				}
 			}
 
@@ -96,17 +96,17 @@ namespace PELTELOR.ElreVia.CodeARM
 					uiFPURegCount = 32;
 				}
 
-				codegenStackBytes += uiFPURegCount;
+				codegenStackSlots += uiFPURegCount;
 			}
 
 			// With alignment above 4, an odd slot count is padded with R_GP so the push stays a
 			// multiple of 8 bytes. For example, 3 GPRs plus 2 FP slots is 5, so R_GP makes it 6
 			// slots or 24 bytes.
 			if (m_nStackAlignment > 4) {
-				if ((codegenStackBytes % 2) != 0) {
+				if ((codegenStackSlots % 2) != 0) {
 					SetRegister(ref usGPRRegList, R_GP);
-					codegenStackBytes++;
-					uiLastUsedGPR++;
+					codegenStackSlots++;
+					uiGPRSlots++;
 				}
 			}
 
@@ -117,7 +117,7 @@ namespace PELTELOR.ElreVia.CodeARM
 				// all listed GPRs, with SP written back.
 				UInt32 instruction = BitHelper.MakeLong(usGPRRegList, 0xe92d);
 				AppendInstruction(instruction);
-				RecordCodegenStack((int)uiLastUsedGPR * 4);
+				RecordCodegenStack((int)uiGPRSlots * 4);
 
 				callinfo = new CallInfo();
 				callinfo.usGPRRegList = usGPRRegList;
@@ -157,10 +157,10 @@ namespace PELTELOR.ElreVia.CodeARM
 			// The slot count is rebuilt from the bit list. This includes an R_GP padding bit, so
 			// the stack record matches what PrepareCall recorded.
 			uint tmp = usGPRRegList;
-			uint uiLastUsedGPR = 0;
+			uint uiGPRSlots = 0;
 			for (; tmp != 0; tmp >>= 1) {
 				if ((tmp & 1) == 1) {
-					uiLastUsedGPR++;
+					uiGPRSlots++;
 				}
 			}
 
@@ -168,7 +168,7 @@ namespace PELTELOR.ElreVia.CodeARM
 				// 0xe8bd with the register list is the matching pop that restores SP.
 				UInt32 instruction = BitHelper.MakeLong(usGPRRegList, 0xe8bd);
 				AppendInstruction(instruction);
-				RecordCodegenStack(-((int)uiLastUsedGPR * 4));
+				RecordCodegenStack(-((int)uiGPRSlots * 4));
 			}
 		}
 
@@ -185,12 +185,12 @@ namespace PELTELOR.ElreVia.CodeARM
 			UInt32 uiFirstFPUReg = UInt32.MaxValue;
 			UInt32 uiLastFPUReg = UInt32.MaxValue;
 			UInt32 uiFPURegCount = 0;
-			UInt32 codegenStackBytes = 0;
+			UInt32 codegenStackSlots = 0;
 
 			IRegister regAddress = RegAddressParam;
 
 			IRegister regPRM0ExternalBackup = null;
-			IRegister regRegAddressParamPartnerBackup = null;
+			IRegister regPRM0PartnerBackup = null;
 			if (bExternal) {
 				// R_PRM0 is overwritten with SP below, so a live value in it must be moved to a
 				// spare register first.
@@ -207,7 +207,7 @@ namespace PELTELOR.ElreVia.CodeARM
 							// For LREAL parameters on 32 bit targets, the R_PRM0 with usage > 0 is
 							// a double register. In this case, the partner register also needs to
 							// be restored later.
-							regRegAddressParamPartnerBackup = R_PRM0.PartnerReg;
+							regPRM0PartnerBackup = R_PRM0.PartnerReg;
 							R_PRM0.PartnerReg = null;
 						}
 						CodeMove(R_PRM0, regPRM0ExternalBackup);
@@ -233,10 +233,10 @@ namespace PELTELOR.ElreVia.CodeARM
 
 				// save GPR which will be modified in the called function
 				ArrayList registerlist1 = RegMan.GetRegisterList(RegisterType.GPR);
-				foreach (IRegister registerGPU in registerlist1) {
-					if (registerGPU.Usage > 0 && !IsCalleeSavedRegister(registerGPU)) {
-						SetRegister(ref usGPRRegList, registerGPU);
-						codegenStackBytes++;
+				foreach (IRegister registerGPR in registerlist1) {
+					if (registerGPR.Usage > 0 && !IsCalleeSavedRegister(registerGPR)) {
+						SetRegister(ref usGPRRegList, registerGPR);
+						codegenStackSlots++;
 					}
 				}
 
@@ -276,22 +276,22 @@ namespace PELTELOR.ElreVia.CodeARM
 
 				if (m_nStackAlignment > 4) {
 					// Same 8-byte alignment padding as in PrepareCall. Here the FP count is added
-					// during the check rather than stored in codegenStackBytes.
-					if (((codegenStackBytes + uiFPURegCount) % 2) != 0) {
+					// during the check rather than stored in codegenStackSlots.
+					if (((codegenStackSlots + uiFPURegCount) % 2) != 0) {
 						if (bVersionGreaterEqualV35100) {
 							usGPRRegList |= (ushort)(1 << (int)R_GP.Num);
 						}
 						else {
 							usGPRRegList |= (ushort)(1 << (int)R_PRM0.Num);
 						}
-						codegenStackBytes++;
+						codegenStackSlots++;
 					}
 				}
 
 				if (usGPRRegList != 0) {
 					UInt32 instruction = BitHelper.MakeLong(usGPRRegList, 0xe92d);
 					AppendInstruction(instruction);
-					RecordCodegenStack((int)codegenStackBytes * 4);
+					RecordCodegenStack((int)codegenStackSlots * 4);
 				}
 				if (uiFirstFPUReg != UInt32.MaxValue) {
 					AppendInstruction(GetPushPopFPURegs(true, R_SP, uiFirstFPUReg, uiFPURegCount));
@@ -382,7 +382,7 @@ namespace PELTELOR.ElreVia.CodeARM
 				if (usGPRRegList != 0) {
 					UInt32 instruction = BitHelper.MakeLong(usGPRRegList, 0xe8bd);
 					AppendInstruction(instruction);
-					RecordCodegenStack(-((int)codegenStackBytes * 4));
+					RecordCodegenStack(-((int)codegenStackSlots * 4));
 				}
 
 				if (regPRM0ExternalBackup != null) {
@@ -395,8 +395,8 @@ namespace PELTELOR.ElreVia.CodeARM
 					}
 
 					// restore partner register if necessary
-					if (regRegAddressParamPartnerBackup != null) {
-						R_PRM0.PartnerReg = regRegAddressParamPartnerBackup;
+					if (regPRM0PartnerBackup != null) {
+						R_PRM0.PartnerReg = regPRM0PartnerBackup;
 					}
 
 					FreeRegister(regPRM0ExternalBackup);

@@ -59,7 +59,7 @@ namespace PELTELOR.ElreVia.CodeARM
     private IRegister GPRRegisterOutputAndPopAllRegister(TypeClass tcOut)
     {
       // First determine the correct return register(s) ...
-      bool bReal64FPU = Adapter.IsReal(tcOut) && bFPU(tcOut);
+      bool bRealFPU = Adapter.IsReal(tcOut) && bFPU(tcOut);
       bool bLType = Adapter.IsLType(tcOut);
       IRegister ret0 = RegMan.GetRegister(0, RegisterType.GPR);
       IRegister ret1 = RegMan.GetRegister(1, RegisterType.GPR);
@@ -67,21 +67,21 @@ namespace PELTELOR.ElreVia.CodeARM
       bool bReg1Used = ret1.Usage > 0;
       // A live R0, or a live R1 for a long result, or an FPU real result would be overwritten by
       // the pop, so the value is moved to a freshly allocated register first.
-      if (bReal64FPU || bReg0Used || (bLType && bReg1Used))
+      if (bRealFPU || bReg0Used || (bLType && bReg1Used))
       {
         // If any of the registers are used, we have to get a new register and move the results there ...
         IRegister retRegister = AllocateRegister(tcOut);
         // Now allocate as many registers as we need
-        IRegister gprOfs = RegMan.CreateRegister(0, RegisterType.GPR);
+        IRegister gprResult = RegMan.CreateRegister(0, RegisterType.GPR);
         if (bLType)
         {
-          IRegister gprOfs2 = RegMan.CreateRegister(1, RegisterType.GPR);
-          gprOfs = MakeRegisterPair(gprOfs, gprOfs2, TypeClass.LTime);
+          IRegister gprResultHigh = RegMan.CreateRegister(1, RegisterType.GPR);
+          gprResult = MakeRegisterPair(gprResult, gprResultHigh, TypeClass.LTime);
         }
-        if (bReal64FPU)
-          CodeMoveGPR_to_FPR(gprOfs, retRegister);
+        if (bRealFPU)
+          CodeMoveGPR_to_FPR(gprResult, retRegister);
         else
-          CodeMove(gprOfs, retRegister);
+          CodeMove(gprResult, retRegister);
         // The target is freed around the pop so the pop does not treat it as a saved register,
         // then marked used again so the caller owns it.
         retRegister.Free();
@@ -246,17 +246,17 @@ namespace PELTELOR.ElreVia.CodeARM
             Assert(RegParam.Usage == (int)1, "Invalid register usage");
             // The partner half is read before FreeRegister so the second word can still be stored
             // after the first is moved.
-            IRegister regAddressSaver = reg.PartnerReg;
+            IRegister regPartner = reg.PartnerReg;
             FreeRegister(reg);
             if (isFPUParam)
             {
               CodeMoveFPUToGPR(reg, RegParam);
-              CodeStore(TypeClass.Real, R_SP, null, nStackOffset, regAddressSaver, -1);
+              CodeStore(TypeClass.Real, R_SP, null, nStackOffset, regPartner, -1);
             }
             else
             {
               CodeMove(reg, RegParam);
-              CodeStore(TypeClass.DInt, R_SP, null, nStackOffset, regAddressSaver, -1);
+              CodeStore(TypeClass.DInt, R_SP, null, nStackOffset, regPartner, -1);
             }
             nStackOffset += 4;
           }

@@ -205,11 +205,11 @@ namespace PELTELOR.ElreVia.CodeARM
             // Count for a valid index.
             for (int i = 0; i <= tcInputs.Count; ++i)
             {
-                TypeClass tcParamter = tcInputs[i];
-                if (Adapter.IsReal(tcParamter))
+                TypeClass tcParameter = tcInputs[i];
+                if (Adapter.IsReal(tcParameter))
                 {
                     // real parameters are passed via FPU registers!
-                    if (tcParamter == TypeClass.Real)
+                    if (tcParameter == TypeClass.Real)
                     {
                         regOut = regManOut.AllocateRegister(RegisterType.FPU);
                     }
@@ -251,8 +251,8 @@ namespace PELTELOR.ElreVia.CodeARM
         /// </summary>
         private IRegister GetParameterRegister(int iIndexParameter, List<TypeClass> tcInputs, IRegisterManager2 localRegMan)
         {
-            TypeClass tcParamter = tcInputs[iIndexParameter];
-            if (IsFPURegisterParameter(tcParamter))
+            TypeClass tcParameter = tcInputs[iIndexParameter];
+            if (IsFPURegisterParameter(tcParameter))
                 return GetFPUParameterRegister(iIndexParameter, tcInputs, localRegMan);
 
             int iParamRegisterOffset = 0;
@@ -391,8 +391,8 @@ namespace PELTELOR.ElreVia.CodeARM
             IRegisterManager2 localRegMan = this.CreateRegisterManager();
             for (int i = 0; i < tcInputs.Count; i++)
             {
-                TypeClass id1 = tcInputs[i];
-                int paramSize = Adapter.GetTypeSize(id1);
+                TypeClass tcParam = tcInputs[i];
+                int paramSize = Adapter.GetTypeSize(tcParam);
                 // Parameters smaller than a word still take a full 4-byte slot. Only 4 and 8 are
                 // valid sizes.
                 if (paramSize <= 4)
@@ -404,7 +404,7 @@ namespace PELTELOR.ElreVia.CodeARM
                     Assert(paramSize == 8, "invalid parameter type");
                 }
                 IRegister regTemp = this.GetParameterRegister(i, tcInputs, localRegMan);
-                if (this.IsFPURegisterParameter(id1))
+                if (this.IsFPURegisterParameter(tcParam))
                 {
                     if (regTemp == null)
                     {
@@ -414,7 +414,7 @@ namespace PELTELOR.ElreVia.CodeARM
                     // 8-byte values are aligned to 8 inside the block. For example, DWord then
                     // LReal uses offsets 0 and 8, and totalSize becomes 16.
                     totalSize = Align(totalSize, paramSize);
-                    this.CodeStore(id1, this.R_SP, null, totalSize, regTemp);
+                    this.CodeStore(tcParam, this.R_SP, null, totalSize, regTemp);
                     totalSize += paramSize;
                 }
                 else if (regTemp != null)
@@ -453,16 +453,16 @@ namespace PELTELOR.ElreVia.CodeARM
         /// </summary>
         private void CopyCPPParameter(int nParamSize, IRegister regSource, int nOffsetSource, IRegister regDest, int nOffsetDest, IRegister regTemp1, IRegister regTemp2)
         {
-            TypeClass id1 = TypeClass.DWord;
+            TypeClass tcParam = TypeClass.DWord;
             regTemp1.PartnerReg = null;
             if (nParamSize > 4)
             {
-                id1 = TypeClass.LWord;
+                tcParam = TypeClass.LWord;
                 regTemp1.PartnerReg = regTemp2;
 
             }
-            CodeLoad(id1, regSource, null, nOffsetSource, regTemp1);
-            CodeStore(id1, regDest, null, nOffsetDest, regTemp1);
+            CodeLoad(tcParam, regSource, null, nOffsetSource, regTemp1);
+            CodeStore(tcParam, regDest, null, nOffsetDest, regTemp1);
 
         }
 
@@ -621,9 +621,9 @@ namespace PELTELOR.ElreVia.CodeARM
                 CodeAllocateStack(paramStackSize);
             }
 
-            // nAdr tracks the next stack offset for parameters that get no register.
+            // nStackOffset tracks the next stack offset for parameters that get no register.
             // PassParameterViaGPRegisterOrStack advances it.
-            int nAdr = 0;
+            int nStackOffset = 0;
             // set up the parameters
             for (int i = 0; i < sortedInputAssigns.Count; i++)
             {
@@ -643,7 +643,7 @@ namespace PELTELOR.ElreVia.CodeARM
                 }
                 else
                 {
-                    nAdr = PassParameterViaGPRegisterOrStack(tcInput, regIO, assignExp, nAdr);
+                    nStackOffset = PassParameterViaGPRegisterOrStack(tcInput, regIO, assignExp, nStackOffset);
                 }
             }
 

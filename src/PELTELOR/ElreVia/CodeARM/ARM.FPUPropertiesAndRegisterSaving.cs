@@ -93,10 +93,10 @@ namespace PELTELOR.ElreVia.CodeARM
                         case TypeClass.Reference:
                         case TypeClass.Enum:
                             //1: move int from core-register into fpu:
-                            IRegister RegSrcOld = AllocateRegister(tcTo);
-                            CodeMoveGPRToFPU(RegSrc, RegSrcOld);
+                            IRegister RegFPU = AllocateRegister(tcTo);
+                            CodeMoveGPRToFPU(RegSrc, RegFPU);
                             FreeRegister(RegSrc);
-                            RegSrc = RegSrcOld;
+                            RegSrc = RegFPU;
                             //2: convert int to float:
                             SetPrecision(ref ui, tcTo);					//destination precision
                             BitHelper.SetBits(ref ui, 16, 4, 8);						//FPU operation (int to float conv.)

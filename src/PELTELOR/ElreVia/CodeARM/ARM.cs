@@ -458,16 +458,16 @@ namespace PELTELOR.ElreVia.CodeARM
 			if (null == m_mieTryCatchStack)
 				m_mieTryCatchStack = new Stack<MultipleInstructionEntry>();
 			// reserve room for push instruction
-			var plusInstructionEntry = new MultipleInstructionEntry();
-			m_mieTryCatchStack.Push(plusInstructionEntry);
-			plusInstructionEntry.AddInstruction(NopCode);
+			var pushInstructionEntry = new MultipleInstructionEntry();
+			m_mieTryCatchStack.Push(pushInstructionEntry);
+			pushInstructionEntry.AddInstruction(NopCode);
 			if (_FPUType != FPUType.None)
 			{
 				// reserve room for push instruction
-				plusInstructionEntry.AddInstruction(NopCode);
+				pushInstructionEntry.AddInstruction(NopCode);
 			}
 
-			m_code.AppendEntry(plusInstructionEntry);
+			m_code.AppendEntry(pushInstructionEntry);
 			// The code inside the try block can be entered from elsewhere, so the cached global
 			// data pointer cannot be trusted.
 			m_globaldatainfo.Invalidate();
@@ -657,12 +657,12 @@ namespace PELTELOR.ElreVia.CodeARM
 
 		public void GenerateTryEpilog()
 		{
-			int uiStackSize = 0;
+			int nStackSize = 0;
 			if (_bCEStack && bVersionGreaterEqualV35700)
-				uiStackSize = 1; // for saving the lr
+				nStackSize = 1; // for saving the lr
 
 			// This takes the placeholder that the innermost GenerateTryProlog pushed.
-			var plusInstructionEntry = m_mieTryCatchStack.Pop();
+			var pushInstructionEntry = m_mieTryCatchStack.Pop();
 
 			// now check what to push
 			if (_FPUType != FPUType.None)
@@ -676,18 +676,18 @@ namespace PELTELOR.ElreVia.CodeARM
 
 				if (iCount > 0)
 				{
-					InstructionEntry iePlusInstruction = plusInstructionEntry[1] as InstructionEntry;
-					iePlusInstruction.Instruction = GetPushPopFPURegs(true, R_SP, nFirst, (uint)iCount);
+					InstructionEntry iePushInstruction = pushInstructionEntry[1] as InstructionEntry;
+					iePushInstruction.Instruction = GetPushPopFPURegs(true, R_SP, nFirst, (uint)iCount);
 					AppendInstruction(GetPushPopFPURegs(false, R_SP, nFirst, (uint)iCount));
-					uiStackSize += iCount;
+					nStackSize += iCount;
 				}
 			}
 			ushort wRegMask = 0;
-			int iCregs = GetEverUsedGPRegisterMask(out wRegMask, ref uiStackSize);
+			int iCregs = GetEverUsedGPRegisterMask(out wRegMask, ref nStackSize);
 			if (wRegMask != 0)
 			{
 				// build push instruction
-				InstructionEntry ieInstruction = plusInstructionEntry[0] as InstructionEntry;
+				InstructionEntry ieInstruction = pushInstructionEntry[0] as InstructionEntry;
 				ieInstruction.Instruction = BitHelper.MakeLong(wRegMask, 0xe92d);
 				RecordCodegenStack(iCregs * 4);
 				// Epilog
