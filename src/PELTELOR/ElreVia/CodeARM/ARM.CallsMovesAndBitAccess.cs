@@ -422,7 +422,6 @@ namespace PELTELOR.ElreVia.CodeARM
 						instruction = BitHelper.Swap(instruction);
 					// codePosition is a byte offset that steps by 4, one ARM word per instruction.
 					IBreakpoint bp = bpTable.GetByCodePosition((int)codePosition);
-					bool bHasBreakpoint = (bp != null);
 					if (cpou != null && bp != null) {
 						// The source expression of a breakpoint is printed above the instruction
 						// it maps to.
@@ -609,12 +608,12 @@ namespace PELTELOR.ElreVia.CodeARM
 			Assert(Reg.Type == RegisterType.GPR, "Invalid register type");
 
 			uint instruction = MakeEmptyInstruction(SA_COP_AL);
-			instruction = (uint)InsertBits((uint)instruction, (uint)40, (int)20, (int)8);
-			instruction = (uint)InsertBits((uint)instruction, (uint)Reg.Num, (int)16, (int)4);
-			instruction = (uint)InsertBits((uint)instruction, (uint)Reg.Num, (int)12, (int)4);
+			instruction = InsertBits(instruction, 40, 20, 8);
+			instruction = InsertBits(instruction, Reg.Num, 16, 4);
+			instruction = InsertBits(instruction, Reg.Num, 12, 4);
 			// byCount is at most 255, so it fits the 12-bit immediate with no rotation. This is an
 			// ADD of Reg to itself.
-			instruction = (uint)InsertBits((uint)instruction, (uint)byCount, (int)0, (int)12);
+			instruction = InsertBits(instruction, byCount, 0, 12);
 
 			AppendInstruction(instruction);
 		}
@@ -701,7 +700,7 @@ namespace PELTELOR.ElreVia.CodeARM
 				case Access.RESET:
 				case Access.TOGGLE:
 				{
-					string sLabel = ((ICodeAdapter)Adapter).MakeUniqueLabel("__SetResetLabel__");
+					string sLabel = Adapter.MakeUniqueLabel("__SetResetLabel__");
 
 					// Depending on RegSrc, the jump skips the write, so the bit is changed only
 					// for one value of the source.
@@ -742,7 +741,7 @@ namespace PELTELOR.ElreVia.CodeARM
 							instruction = InsertBits(instruction, shifteroperand, 0, 12);
 							AppendInstruction(instruction);
 
-							string sLabel2 = ((ICodeAdapter)Adapter).MakeUniqueLabel("__SRBackendLabel2__");
+							string sLabel2 = Adapter.MakeUniqueLabel("__SRBackendLabel2__");
 							CodeJump(sLabel2);
 
 							DefineLabel(sLabel);
@@ -777,7 +776,7 @@ namespace PELTELOR.ElreVia.CodeARM
 			Assert(_bLoadStoreRegisterExclusive, "No direct memory access possible");
 
 			int iDataTypeOffset = 0;
-			int typesize = ((ICodeAdapter)Adapter).GetTypeSize(tc);
+			int typesize = Adapter.GetTypeSize(tc);
 			if (nBitNr > 63) {
 				Assert(false, "Unexpected bit number!");
 			}
@@ -799,7 +798,7 @@ namespace PELTELOR.ElreVia.CodeARM
 			}
 
 			// RISC supports only 32 bit integer and float loads/store
-			if (((ICodeAdapter)Adapter).IsLInteger(tc) && bVersionGreaterEqualV351500) {
+			if (Adapter.IsLInteger(tc) && bVersionGreaterEqualV351500) {
 				tc = TypeClass.DWord;                  // Access lower part of 64 bit
 				iDataTypeOffset = (MotorolaByteOrder) ? (4) : (0);	// the lower part is the second word for Motorola
 			}
@@ -850,11 +849,11 @@ namespace PELTELOR.ElreVia.CodeARM
 						case Access.SET:
 						case Access.RESET:
 						{
-							string sLabel = ((ICodeAdapter)Adapter).MakeUniqueLabel("__SetResetLabel__");
+							string sLabel = Adapter.MakeUniqueLabel("__SetResetLabel__");
 
 							CodeJump(RegSrc, sLabel, true);
 
-							string sLabel2 = ((ICodeAdapter)Adapter).MakeUniqueLabel("__BitaccessRetryLabel__");
+							string sLabel2 = Adapter.MakeUniqueLabel("__BitaccessRetryLabel__");
 							DefineLabel(sLabel2);
 
 							// The exclusive load and store bracket the change. If another writer
@@ -898,7 +897,7 @@ namespace PELTELOR.ElreVia.CodeARM
 
 						case Access.TOGGLE:
 						{
-							string sLabel = ((ICodeAdapter)Adapter).MakeUniqueLabel("__bitaccessRetryLabel__");
+							string sLabel = Adapter.MakeUniqueLabel("__bitaccessRetryLabel__");
 							DefineLabel(sLabel);
 
 							CodeLoadExclusive(tc, RegDest, newvalue);

@@ -243,7 +243,7 @@ namespace PELTELOR.ElreVia.CodeARM
 
           if (bPassDoublePrecision)
           {
-            Assert(RegParam.Usage == (int)1, "Invalid register usage");
+            Assert(RegParam.Usage == 1, "Invalid register usage");
             // The partner half is read before FreeRegister so the second word can still be stored
             // after the first is moved.
             IRegister regPartner = reg.PartnerReg;
@@ -262,11 +262,11 @@ namespace PELTELOR.ElreVia.CodeARM
           }
           else
           {
-            if (RegParam.Usage == (int)0)
+            if (RegParam.Usage == 0)
               RegParam.Use();
             if (RegParam.PartnerReg != null)
             {
-              if (RegParam.PartnerReg.Usage == (int)0)
+              if (RegParam.PartnerReg.Usage == 0)
                 RegParam.PartnerReg.Use();
               Assert(reg.PartnerReg != null, "Invalid register usage");
             }
@@ -279,10 +279,10 @@ namespace PELTELOR.ElreVia.CodeARM
         }
         else
         {
-          Assert(RegParam.Usage == (int)1, "Invalid register usage");
+          Assert(RegParam.Usage == 1, "Invalid register usage");
           if (reg.PartnerReg != null)
           {
-            Assert(RegParam.PartnerReg == reg.PartnerReg && RegParam.PartnerReg.Usage == (int)1, "Invalid register usage");
+            Assert(RegParam.PartnerReg == reg.PartnerReg && RegParam.PartnerReg.Usage == 1, "Invalid register usage");
           }
         }
       }

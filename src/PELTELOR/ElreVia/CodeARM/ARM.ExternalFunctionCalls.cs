@@ -660,9 +660,8 @@ namespace PELTELOR.ElreVia.CodeARM
             RestoreRegisterLevel();
 
             /* return value*/
-            ISignature signature = signToCall;
             IVariable ret = null;
-            TypeClass targetType = DetermineOutputType(signature, out ret);
+            TypeClass targetType = DetermineOutputType(signToCall, out ret);
             if (IsFPURegisterParameter(targetType))
             {
                 return FPURegisterOutputAndPopAllRegister(targetType);

@@ -392,8 +392,7 @@ namespace PELTELOR.ElreVia.CodeARM
             // says behave like scalars give true.
             if (Adapter.IsScalar(type.Class))
                 return false;
-            ICodeAdapter4 AdapterEx = this.Adapter;
-            return AdapterEx.IsLikeScalar(type);
+            return Adapter.IsLikeScalar(type);
         }
 
         private void SetRegister(ref ushort us, IRegister reg)
@@ -636,7 +635,7 @@ namespace PELTELOR.ElreVia.CodeARM
 
         private void CodeLoadMultipleRegisters(IRegister RegBase, params IRegister[] registers)
         {
-            uint ui = (uint)0xe8900000;
+            uint ui = 0xe8900000;
             SetRegN(ref ui, RegBase);
             // Each register's number is its own bit in the register list, so a register that
             // appears twice is loaded once, and the order of the arguments does not matter.

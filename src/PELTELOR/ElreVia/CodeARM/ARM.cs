@@ -520,8 +520,8 @@ namespace PELTELOR.ElreVia.CodeARM
 					// Slot 1 of the prolog placeholder is the FPU push slot. It exists only when
 					// an FPU is configured, so this index is valid only inside this branch.
 					InstructionEntry iePushInstruction = m_PrologPushInstructions[1] as InstructionEntry;
-					iePushInstruction.Instruction = GetPushPopFPURegs(true, R_SP, lowest_num, (uint)cregs);
-					AppendInstruction(GetPushPopFPURegs(false, R_SP, lowest_num, (uint)cregs));
+					iePushInstruction.Instruction = GetPushPopFPURegs(true, R_SP, lowest_num, cregs);
+					AppendInstruction(GetPushPopFPURegs(false, R_SP, lowest_num, cregs));
 					uStackSize += cregs;
 				}
 				else

@@ -30,7 +30,7 @@ namespace PELTELOR.ElreVia.CodeARM
 
     public uint CodeSize
     {
-      get { return (uint) 4; }
+      get { return 4; }
     }
 
     /// <summary>
