@@ -10,9 +10,9 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
 		private static Host CompileCall(bool bMotorola)
 		{
 			Host host = new Host(Host.Target(bMotorola: bMotorola, bClang: true));
-			Variable x = JobTests.Var("x", TypeClass.Real, 4, 0);
+			Variable x = BackEndTests.Var("x", TypeClass.Real, 4, 0);
 			Signature sign = new Signature { Name = "ext", POUType = Operator.CFunction, AllInputs = new IVariable[] { x } };
-			CallExpression call = new CallExpression("ext", new IAssignmentExpression[] { JobTests.Input(x, 0x3F800000) }, 7);
+			CallExpression call = new CallExpression("ext", new IAssignmentExpression[] { BackEndTests.Input(x, 0x3F800000) }, 7);
 			host.Compile(() =>
 			{
 				host.BackEnd.DefineLabel("top");

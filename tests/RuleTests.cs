@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PELTELOR.ElreVia.CodeARM.Tests
 {
-	/// <summary>The rules, branches and error paths that the jobs rest on.</summary>
+	/// <summary>The rules, branches and error paths that the back end's services rest on.</summary>
 	public class RuleTests
 	{
 		private static string[] CompileLoadsAndStores(bool bMotorola)
@@ -238,7 +238,7 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
 		public void ExternalCallKeepsBothWordsOfA64BitResult()
 		{
 			Host host = new Host(Host.Target(bMotorola: true));
-			Signature sign = new Signature { Name = "ext", POUType = Operator.CFunction, Outputs = new IVariable[] { JobTests.Var("ret", TypeClass.LInt, 8, 0) } };
+			Signature sign = new Signature { Name = "ext", POUType = Operator.CFunction, Outputs = new IVariable[] { BackEndTests.Var("ret", TypeClass.LInt, 8, 0) } };
 			string[] listing = host.Compile(() =>
 			{
 				IRegister live = host.Constant(1);
@@ -261,8 +261,8 @@ namespace PELTELOR.ElreVia.CodeARM.Tests
 			host.Scope[1] = new Signature
 			{
 				Name = "cpp", POUType = Operator.CFunction, Attributes = { CompileAttributes.ATTRIBUTE_CPPCOMPATIBLE },
-				AllInputs = new IVariable[] { JobTests.Var("a", TypeClass.LInt, 8, 8), JobTests.Var("b", TypeClass.LInt, 8, 16), JobTests.Var("x", TypeClass.Real, 4, 24), JobTests.Var("c", TypeClass.DInt, 4, 28), JobTests.Var("d", TypeClass.LInt, 8, 32) },
-				Outputs = new IVariable[] { JobTests.Var("ret", TypeClass.DInt, 4, -4) },
+				AllInputs = new IVariable[] { BackEndTests.Var("a", TypeClass.LInt, 8, 8), BackEndTests.Var("b", TypeClass.LInt, 8, 16), BackEndTests.Var("x", TypeClass.Real, 4, 24), BackEndTests.Var("c", TypeClass.DInt, 4, 28), BackEndTests.Var("d", TypeClass.LInt, 8, 32) },
+				Outputs = new IVariable[] { BackEndTests.Var("ret", TypeClass.DInt, 4, -4) },
 			};
 			Host.AssertListing(@"
 				push {r4, r5, r6, r7}

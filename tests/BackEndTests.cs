@@ -7,8 +7,8 @@ using Xunit;
 
 namespace PELTELOR.ElreVia.CodeARM.Tests
 {
-	/// <summary>One test a job that the back end offers the host, through ARM as the host joins it.</summary>
-	public class JobTests
+	/// <summary>One test for each service that the back end offers the host, through ARM as the host joins it.</summary>
+	public class BackEndTests
 	{
 		internal static Variable Var(string stName, TypeClass tc, int nSize, int nOffset)
 		{

@@ -6,7 +6,7 @@ using Xunit;
 namespace PELTELOR.ElreVia.CodeARM.Tests
 {
 	/// <summary>Type conversion, 64-bit atomic access and CASE jump tables, through ARM.</summary>
-	public class ReachedPartsTests
+	public class ConversionAtomicJumpTableTests
 	{
 		[Fact]
 		public void ConversionRunsOnTheFPU()
