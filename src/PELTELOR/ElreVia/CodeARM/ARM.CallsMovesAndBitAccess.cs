@@ -50,8 +50,8 @@ namespace PELTELOR.ElreVia.CodeARM
 			// slots are not recorded here.
 			UInt32 uiGPRSlots = 0;
 
-			ArrayList registerlist1 = RegMan.GetRegisterList(RegisterType.GPR);
-			foreach (IRegister registerGPR in registerlist1) {
+			ArrayList gprList = RegMan.GetRegisterList(RegisterType.GPR);
+			foreach (IRegister registerGPR in gprList) {
 				// Callee-saved registers are preserved by the callee, so only live caller-saved
 				// registers need a save.
 				if (registerGPR.Usage > 0 && !IsCalleeSavedRegister(registerGPR)) {
@@ -68,8 +68,8 @@ namespace PELTELOR.ElreVia.CodeARM
 			// FP registers are saved only when REAL or LREAL runs on the FPU, because otherwise
 			// none are live.
 			if (bFPU(TypeClass.Real) || bFPU(TypeClass.LReal)) {
-				ArrayList registerlist2 = RegMan.GetRegisterList(RegisterType.FPU);
-				foreach (IRegister registerFPU in registerlist2) {
+				ArrayList fpuList = RegMan.GetRegisterList(RegisterType.FPU);
+				foreach (IRegister registerFPU in fpuList) {
 					if (registerFPU.Usage > 0 && !IsCalleeSavedRegister(registerFPU)) {
 						if (uiFirstFPUReg == UInt32.MaxValue) {
 							// One push covers a contiguous range, so only the first and last live
@@ -232,8 +232,8 @@ namespace PELTELOR.ElreVia.CodeARM
 				}
 
 				// save GPR which will be modified in the called function
-				ArrayList registerlist1 = RegMan.GetRegisterList(RegisterType.GPR);
-				foreach (IRegister registerGPR in registerlist1) {
+				ArrayList gprList = RegMan.GetRegisterList(RegisterType.GPR);
+				foreach (IRegister registerGPR in gprList) {
 					if (registerGPR.Usage > 0 && !IsCalleeSavedRegister(registerGPR)) {
 						SetRegister(ref usGPRRegList, registerGPR);
 						codegenStackSlots++;
@@ -242,8 +242,8 @@ namespace PELTELOR.ElreVia.CodeARM
 
 				// save FPU registers?
 				if (bFPU(TypeClass.Real) || bFPU(TypeClass.LReal)) {
-					ArrayList registerlist2 = RegMan.GetRegisterList(RegisterType.FPU);
-					foreach (IRegister registerFPU in registerlist2) {
+					ArrayList fpuList = RegMan.GetRegisterList(RegisterType.FPU);
+					foreach (IRegister registerFPU in fpuList) {
 						if (registerFPU.Usage > 0 && !IsCalleeSavedRegister(registerFPU)) {
 							if (uiFirstFPUReg == UInt32.MaxValue) {
 								uiFirstFPUReg = registerFPU.Num;
@@ -516,9 +516,9 @@ namespace PELTELOR.ElreVia.CodeARM
 
 				// mov(byCondition, no S, no wide, RegDest, RegSource);
 				instruction = MakeEmptyInstruction(byCondition);
-				// Opcode 13 at bit 21 is the ARM MOV data-processing opcode, with the register
+				// The ARM MOV data-processing opcode at bit 21, with the register
 				// operand taken from the low 4 bits.
-				instruction = InsertBits(instruction, 13, 21, 4);
+				instruction = InsertBits(instruction, OPC_MOV, 21, 4);
 				instruction = InsertBits(instruction, RegSource.Num, 0, 4);
 				instruction = InsertBits(instruction, RegDest.Num, 12, 4);
 

@@ -403,10 +403,10 @@ namespace PELTELOR.ElreVia.CodeARM
                 {
                     Assert(paramSize == 8, "invalid parameter type");
                 }
-                IRegister regTemp = this.GetParameterRegister(i, tcInputs, localRegMan);
+                IRegister regParam = this.GetParameterRegister(i, tcInputs, localRegMan);
                 if (this.IsFPURegisterParameter(tcParam))
                 {
-                    if (regTemp == null)
+                    if (regParam == null)
                     {
                         Assert(false, "Too many real/lreal parameter for native external function call");
                         return 0;
@@ -414,18 +414,18 @@ namespace PELTELOR.ElreVia.CodeARM
                     // 8-byte values are aligned to 8 inside the block. For example, DWord then
                     // LReal uses offsets 0 and 8, and totalSize becomes 16.
                     totalSize = Align(totalSize, paramSize);
-                    this.CodeStore(tcParam, this.R_SP, null, totalSize, regTemp);
+                    this.CodeStore(tcParam, this.R_SP, null, totalSize, regParam);
                     totalSize += paramSize;
                 }
-                else if (regTemp != null)
+                else if (regParam != null)
                 {
                     totalSize = Align(totalSize, paramSize);
-                    this.CodeStore(TypeClass.DWord, this.R_SP, null, totalSize, regTemp);
+                    this.CodeStore(TypeClass.DWord, this.R_SP, null, totalSize, regParam);
                     totalSize += 4;
                     if (paramSize == 8)
                     {
-                        Assert(regTemp.PartnerReg != null, "invalid register type for cpp compatible call");
-                        this.CodeStore(TypeClass.DWord, this.R_SP, null, totalSize, regTemp.PartnerReg);
+                        Assert(regParam.PartnerReg != null, "invalid register type for cpp compatible call");
+                        this.CodeStore(TypeClass.DWord, this.R_SP, null, totalSize, regParam.PartnerReg);
                         totalSize += 4;
                     }
                 }

@@ -80,7 +80,7 @@ namespace PELTELOR.ElreVia.CodeARM
 
 		#endregion
 
-		#region Start
+		#region Initialization
 
 		/// <summary>
 		/// Takes what the host hands in and sets up the target: options, the base register level,

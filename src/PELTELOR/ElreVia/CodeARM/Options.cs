@@ -27,9 +27,9 @@ namespace PELTELOR.ElreVia.CodeARM
 			if (m_arReservedRegisters == null)
 				return false;
 
-			foreach (UInt32 arReservedRegister in m_arReservedRegisters)
+			foreach (UInt32 uiReservedRegister in m_arReservedRegisters)
 			{
-				if (arReservedRegister == uiRegister)
+				if (uiReservedRegister == uiRegister)
 					return true;
 			}
 			return false;
